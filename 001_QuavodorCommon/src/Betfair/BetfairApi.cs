@@ -1,0 +1,827 @@
+using HtmlAgilityPack;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Quavodor.Common.Betfair
+{
+    public class BetfairApi
+    {
+        private const string userAgent = "Mozilla/5.0 (Linux; Android 7.1.2; Moto G (2) Build/NMA26.42-141) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/68.0.3440.91 Mobile Safari/537.36";
+
+        private string username;
+
+        private string password;
+
+        public DateTime startDate;
+
+        public DateTime endDate;
+
+        private CookieCollection cookie = new CookieCollection();
+
+        private string eventTypeId = string.Empty;
+
+        private string appkey = string.Empty;
+
+        private string ssoid = string.Empty;
+
+        private string location = "https://www.betfair.com";
+
+        private Random random = new Random();
+
+        public bool IsTokenAuth;
+
+        public BetfairApi(string username, string password, DateTime startDate, DateTime endDate)
+        {
+            this.username = username;
+            this.password = password;
+            this.startDate = startDate;
+            this.endDate = endDate;
+        }
+
+        public void Initialize()
+        {
+            try
+            {
+                // Loads the home page and then the sport page only to collect their cookies into
+                // the shared collection. Any failure is swallowed.
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.betfair.com");
+                httpWebRequest.CookieContainer = new CookieContainer();
+                httpWebRequest.CookieContainer.Add(cookie);
+                httpWebRequest.UserAgent = userAgent;
+                httpWebRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+                httpWebRequest.Headers.Add("Accept-Encoding", "gzip, deflate, br");
+                httpWebRequest.Headers.Add("Accept-Language", "en-US,en;q=0.9");
+                httpWebRequest.Headers.Add("Accept-Language:en-US,en;q=0.5");
+                string empty = string.Empty;
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    cookie.Add(httpWebResponse.Cookies);
+                    empty = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                }
+                httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.betfair.com/sport/");
+                httpWebRequest.CookieContainer = new CookieContainer();
+                httpWebRequest.CookieContainer.Add(cookie);
+                httpWebRequest.UserAgent = userAgent;
+                httpWebRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+                httpWebRequest.Headers.Add("Accept-Language:en-US,en;q=0.5");
+                empty = string.Empty;
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    cookie.Add(httpWebResponse.Cookies);
+                    empty = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                }
+                HtmlDocument htmlDocument = new HtmlDocument();
+                htmlDocument.LoadHtml(empty);
+                foreach (HtmlNode item in (from d in htmlDocument.DocumentNode.Descendants("head").ToList()[0].Descendants("script")
+                                           where d.InnerHtml.Contains("window.__SMX_ENVIRONMENT")
+                                           select d).ToList())
+                {
+                    if (item.InnerText.StartsWith("window.__SMX_ENVIRONMENT"))
+                    {
+                        string[] array = item.InnerText.Split(new string[1] { "window.__SMX_ENVIRONMENT =" }, StringSplitOptions.None);
+                        string text = array[1].Substring(0, array[1].IndexOf("};") + 1);
+                        break;
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        public async Task<bool> Login()
+        {
+            string ssoid = string.Empty;
+            try
+            {
+                string uri = string.Format("https://identitysso.betfair.com/api/login?username={0}&password={1}&login=true&redirectMethod=POST&product=mobilesportsbooksite&url=https%3A%2F%2Fwww.betfair.com%2Fsport", Uri.EscapeDataString(username ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty));
+                HttpWebRequest myRequest = await Task.Run(() => WebRequest.Create(uri) as HttpWebRequest);
+                myRequest.Method = "POST";
+                myRequest.CookieContainer = new CookieContainer();
+                myRequest.CookieContainer.Add(cookie);
+                // Redirects are not followed, so the Location header of the login reply can be
+                // read here. The cookies set on that reply are also captured.
+                myRequest.AllowAutoRedirect = false;
+                myRequest.UserAgent = userAgent;
+                HttpWebResponse httpWebResponse = (HttpWebResponse)await myRequest.GetResponseAsync();
+                cookie.Add(httpWebResponse.Cookies);
+                location = httpWebResponse.Headers.GetValues("Location")?.FirstOrDefault();
+                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie");
+                // Stops at the first Set-Cookie header that carries an ssoid. Later ones are
+                // ignored.
+                for (int i = 0; ssoid == string.Empty && i < headers.Length; i++)
+                {
+                    if (headers[i].Contains("ssoid="))
+                    {
+                        ssoid = ExtractSSOID(headers[i]);
+                    }
+                }
+                // A redirect to the verification-code page means a second step is required.
+                // IsTokenAuth marks that state, and the caller then has to pass the code to
+                // VerifyToken. The GET only collects the cookies that page sets.
+                if (!string.IsNullOrEmpty(location) && location.Contains("login-verificationcode"))
+                {
+                    uri = string.Format(location);
+                    HttpWebRequest myRequest2 = await Task.Run(() => WebRequest.Create(uri) as HttpWebRequest);
+                    myRequest2.Method = "GET";
+                    myRequest2.CookieContainer = new CookieContainer();
+                    myRequest2.CookieContainer.Add(cookie);
+                    myRequest2.AllowAutoRedirect = false;
+                    myRequest2.UserAgent = userAgent;
+                    httpWebResponse = (HttpWebResponse)await myRequest2.GetResponseAsync();
+                    cookie.Add(httpWebResponse.Cookies);
+                    IsTokenAuth = true;
+                }
+                // Login counts as successful either when a session id came back or when the code
+                // step is pending. So true does not by itself mean the session is ready.
+                if (!string.IsNullOrEmpty(ssoid) ||IsTokenAuth)
+                {
+                    return true;
+                }
+            }
+            catch (WebException ex)
+            {
+                // GetResponseAsync can throw for a redirect status. Here the 302 gets the same
+                // verification-code handling as the normal path.
+                HttpWebResponse httpWebResponse2 = (HttpWebResponse)ex.Response;
+                cookie.Add(httpWebResponse2.Cookies);
+                if (httpWebResponse2.StatusCode == HttpStatusCode.Found)
+                {
+                    location = httpWebResponse2.Headers.GetValues("Location")?.FirstOrDefault();
+                    if(!string.IsNullOrEmpty(location) && location.Contains("login-verificationcode"))
+                    {
+                        string uri = string.Format(location);
+                        HttpWebRequest myRequest2 = await Task.Run(() => WebRequest.Create(uri) as HttpWebRequest);
+                        myRequest2.Method = "GET";
+                        myRequest2.CookieContainer = new CookieContainer();
+                        myRequest2.CookieContainer.Add(cookie);
+                        myRequest2.AllowAutoRedirect = false;
+                        myRequest2.UserAgent = userAgent;
+                        httpWebResponse2 = (HttpWebResponse)await myRequest2.GetResponseAsync();
+                        cookie.Add(httpWebResponse2.Cookies);
+                        IsTokenAuth = true;
+                    }
+                }
+                if (!string.IsNullOrEmpty(ssoid) || IsTokenAuth)
+                {
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                // Any other failure discards all collected cookies, so the next attempt starts
+                // without session state.
+                ssoid = string.Empty;
+                cookie = new CookieCollection();
+            }
+            return false;
+        }
+
+        public async Task<bool> VerifyToken(string token)
+        {
+            string ssoid = string.Empty;
+            try
+            {
+                string uri = "https://identitysso.betfair.com/api/finalizeLogin";
+                HttpWebRequest myRequest = await Task.Run(() => WebRequest.Create(uri) as HttpWebRequest);
+                myRequest.Method = "POST";
+                myRequest.UserAgent = userAgent;
+                myRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+                myRequest.CookieContainer = new CookieContainer();
+                myRequest.CookieContainer.Add(cookie);
+                myRequest.AllowAutoRedirect = false;
+                // Referer is the verification page that Login stored in location. VerifyToken is
+                // expected to run after a Login that set IsTokenAuth.
+                myRequest.Referer = location;
+                // The form marks this post as the strong-auth code step. The token is inserted
+                // unescaped, so it is expected to be a plain code.
+                string s = $"code={token}&locale=en&regurl=https%3A%2F%2Fregister.betfair.com.au%2Fen%2Faccount%2Fregistration%3FreturnURL%3Dhttps%253A%252F%252Fwww.betfair.com.au%252Fexchange%252F%26promotionCode%3DEXM225&loginStep=STRONG_AUTH_CODE_REQUIRED&submitButton=Log+In";
+                ASCIIEncoding encoding = new ASCIIEncoding();
+                byte[] postBytes = encoding.GetBytes(s);
+                myRequest.ContentLength = postBytes.Length;
+                myRequest.ContentType = "application/x-www-form-urlencoded";
+                using (Stream stream = await myRequest.GetRequestStreamAsync())
+                {
+                    stream.Write(postBytes, 0, postBytes.Length);
+                }
+                HttpWebResponse httpWebResponse = (HttpWebResponse)await myRequest.GetResponseAsync();
+                new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                location = httpWebResponse.Headers.GetValues("Location")?.FirstOrDefault();
+                // Being sent back to the verification page means the code was not accepted.
+                if (!string.IsNullOrEmpty(location) && location.Contains("login-verificationcode"))
+                {
+                    return false;
+                }
+                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie");
+                for (int i = 0; ssoid == string.Empty && i < headers.Length; i++)
+                {
+                    if (headers[i].Contains("ssoid="))
+                    {
+                        ssoid = ExtractSSOID(headers[i]);
+                    }
+                }
+                // Cookies are added only after the checks above. A rejected code therefore leaves
+                // the cookie set unchanged.
+                cookie.Add(httpWebResponse.Cookies);
+                if (!string.IsNullOrEmpty(ssoid))
+                {
+                    return true;
+                }
+            }
+            catch (WebException ex)
+            {
+                // A redirect reply can arrive as an exception. Its Set-Cookie headers are searched
+                // for the session id in the same way.
+                HttpWebResponse httpWebResponse2 = (HttpWebResponse)ex.Response;
+                cookie.Add(httpWebResponse2.Cookies);
+                string[] headers2 = httpWebResponse2.Headers.GetValues("Set-Cookie");
+                for (int i = 0; ssoid == string.Empty && i < headers2.Length; i++)
+                {
+                    if (headers2[i].Contains("ssoid="))
+                    {
+                        ssoid = ExtractSSOID(headers2[i]);
+                    }
+                }
+                if (!string.IsNullOrEmpty(ssoid))
+                {
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                ssoid = string.Empty;
+                cookie = new CookieCollection();
+            }
+            return false;
+        }
+
+        private string ExtractSSOID(string inSSO)
+        {
+            // Keeps the part before the first ';' and drops the 6-character "ssoid=" prefix. For
+            // example, "ssoid=abc123; Path=/" becomes "abc123".
+            return inSSO.Split(';')[0].Substring(6);
+        }
+
+        public async Task<string> LoadBets()
+        {
+            // Header of 19 columns. Every row built by the two loaders starts with a newline, so
+            // simple concatenation gives the header followed by one row per bet.
+            string text = "Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes";
+            string a = text;
+            string text2 = a;
+            // Settled rows come before open ones. Both loaders use the same cookies, so Login (and
+            // VerifyToken when it is needed) must have succeeded first.
+            string b = await LoadSettledBet();
+            text = text2 + b;
+            string a2 = text;
+            string b2 = await LoadUnsettledBet();
+            text = a2 + b2;
+            return text;
+        }
+
+        public async Task<string> LoadSettledBet_Old()
+        {
+            string uri = "https://uk.site.sports.betfair.com/reporting/bettingpandl/BettingPandLForSport.do?timeperiod=3months&startDateString=" + startDate.ToString("yyyy-MM-dd") + "+00%3A00&endDateString=" + endDate.ToString("yyyy-MM-dd") + "+23%3A59";
+            string pageSource = await BetfairHelper.BetfairGetRequest(uri, cookie, userAgent);
+            HtmlDocument document = new HtmlDocument();
+            HtmlDocument document2 = new HtmlDocument();
+            HtmlDocument document3 = new HtmlDocument();
+            document.LoadHtml(pageSource);
+            // An eventLink anchor holds "name: ..." text. The sport name is the part before ':'.
+            HtmlNodeCollection htmlNodeCollection = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventLink')]");
+            List<CSports> sportList = new List<CSports>();
+            // Entry 0 is a placeholder. Below it takes the eventNonLink entry, which is the sport
+            // the page is currently showing.
+            sportList.Add(new CSports());
+            if (htmlNodeCollection != null)
+            {
+                foreach (HtmlNode item in htmlNodeCollection)
+                {
+                    sportList.Add(new CSports()
+                    {
+                        Name = (!string.IsNullOrEmpty(item.InnerText) ? item.InnerText.Trim().Split(new char[] { ':' })[0] : ""),
+                        Link = item.Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
+                            .FirstOrDefault()
+                    });
+                }
+            }
+            HtmlNodeCollection htmlNodeCollection2 = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventNonLink')]");
+            if (htmlNodeCollection2 != null)
+            {
+                sportList.FirstOrDefault().Name = (!string.IsNullOrEmpty(htmlNodeCollection2[0].InnerText) ? htmlNodeCollection2[0].InnerText.Trim().Split(new char[] { ':' })[0] : "");
+                sportList.FirstOrDefault().Link = htmlNodeCollection2[0].Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
+                    .FirstOrDefault();
+                foreach (CSports sport in sportList)
+                {
+                    // Pages through the results until a page has no cells or yields no bets.
+                    for (int pageNo = 1; pageNo > 0; pageNo++)
+                    {
+                        uri = "https://uk.site.sports.betfair.com" + sport.Link + $"&thisPageNum={pageNo}";
+                        pageSource = await BetfairHelper.BetfairGetRequest(uri, cookie, userAgent);
+                        document.LoadHtml(pageSource);
+                        document2.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").OuterHtml);
+                        string innerHtml = document2.DocumentNode.SelectNodes("//table")[2].InnerHtml;
+                        document2.LoadHtml(innerHtml);
+                        HtmlNodeCollection htmlNodeCollection3 = document2.DocumentNode.SelectNodes("//td[contains(@class,'GlobalTableCell')]");
+                        if (htmlNodeCollection3 != null)
+                        {
+                            List<CSettaledData> list = new List<CSettaledData>();
+                            // The cells come in groups of 4. The first cell of each group holds
+                            // the detail link and "event/x: betType" text.
+                            for (int i = 1; i <= htmlNodeCollection3.Count; i += 4)
+                            {
+                                string detailLink = string.Empty;
+                                string betType = string.Empty;
+                                string eventData = string.Empty;
+                                detailLink = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a")?.FirstOrDefault()?.Attributes?.Where((HtmlAttribute x) => x.Name == "href")?.FirstOrDefault()
+                                    ?.Value;
+                                betType = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
+                                    .InnerText.Split(new char[] { ':' })[1]
+                                    .Trim();
+                                // The event is the part after '/' in the text before ':'.
+                                eventData = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
+                                    .InnerText.Split(new char[] { ':' })[0]
+                                    .Trim()
+                                    .Split(new char[] { '/' })[1];
+                                list.Add(new CSettaledData
+                                {
+                                    BetType = betType,
+                                    DetailLink = detailLink,
+                                    EventData = eventData
+                                });
+                            }
+                            if (list.Count > 0)
+                            {
+                                sportList.Where((CSports x) => x.Name == sport.Name).FirstOrDefault().dataList
+                                    .AddRange(list);
+                                continue;
+                            }
+                        }
+                        break;
+                    }
+                }
+            }
+            List<BetfairSettledBet> bfData = new List<BetfairSettledBet>();
+            foreach (CSports item2 in sportList)
+            {
+                foreach (CSettaledData item3 in item2.dataList)
+                {
+                    if (string.IsNullOrEmpty(item3.DetailLink))
+                    {
+                        continue;
+                    }
+                    pageSource = await BetfairHelper.BetfairGetRequest("https://uk.site.sports.betfair.com" + item3.DetailLink, cookie, userAgent);
+                    document.LoadHtml(pageSource);
+                    HtmlNodeCollection htmlNodeCollection4 = document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").SelectNodes("//td[contains(@class,'GlobalTableCell')]");
+                    document2.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").InnerHtml);
+                    // The commission is the second cell of the row whose label contains
+                    // "Commission".
+                    document3.LoadHtml(document2.DocumentNode.SelectNodes("//td[contains(@class,'GlobalBackground')]").Where((HtmlNode x) => x.InnerText.Contains("Commission")).FirstOrDefault()
+                        .ParentNode.InnerHtml);
+                    HtmlNodeCollection htmlNodeCollection5 = document3.DocumentNode.SelectNodes("//td");
+                    document2.LoadHtml(htmlNodeCollection4[0].OuterHtml.ToString());
+                    string selectionName = string.Empty;
+                    string text = string.Empty;
+                    string betId = string.Empty;
+                    text = htmlNodeCollection5[1].InnerText;
+                    if (htmlNodeCollection4[0].OuterHtml.Contains("href"))
+                    {
+                        selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                        betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                            ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
+                            .Split(new char[] { '&' })[0];
+                    }
+                    else
+                    {
+                        selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                    }
+                    int num = 0;
+                    if (!string.IsNullOrEmpty(selectionName))
+                    {
+                        string text2 = htmlNodeCollection4[1].InnerText;
+                        double result = 0.0;
+                        bool num2 = double.TryParse(text2, out result);
+                        string odds = string.Empty;
+                        string text3 = string.Empty;
+                        string text4 = string.Empty;
+                        int num3 = 0;
+                        // When the second cell is not numeric, an extra cell precedes the odds, so
+                        // every following index moves by one.
+                        if (!num2)
+                        {
+                            num3++;
+                        }
+                        // Each bet takes 6 cells, so num points at the first cell of the next bet.
+                        // With one extra cell, that is 7.
+                        num = num3 + 6;
+                        odds = htmlNodeCollection4[num3 + 1].InnerText;
+                        string stake = htmlNodeCollection4[num3 + 2].InnerText;
+                        string isLayBet = ((htmlNodeCollection4[num3 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                        if (htmlNodeCollection4[num3 + 4].InnerText.Trim().Contains(" "))
+                        {
+                            text3 = htmlNodeCollection4[num3 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                            text4 = htmlNodeCollection4[num3 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                        }
+                        // A bet with no date/time cell inherits the previous row's date and time,
+                        // and gets its id plus "_1". This needs at least one earlier row.
+                        if (string.IsNullOrEmpty(text3))
+                        {
+                            text3 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                            text4 = bfData.Last().time;
+                            betId = bfData.Last().betId + "_1";
+                        }
+                        double result2 = 0.0;
+                        double.TryParse(text, out result2);
+                        double result3 = 0.0;
+                        try
+                        {
+                            // The P/L is the last cell minus commission. For example, 12.5 minus
+                            // 0.6 gives 11.9. If the cell cannot be parsed, the P/L stays 0.
+                            result3 = Convert.ToDouble(htmlNodeCollection4[num3 + 5].InnerText) - result2;
+                        }
+                        catch
+                        {
+                        }
+                        bfData.Add(new BetfairSettledBet
+                        {
+                            betId = betId,
+                            betRef = item3.BetType,
+                            selectionName = selectionName,
+                            odds = odds,
+                            stake = stake,
+                            isLayBet = isLayBet,
+                            date = DateTime.ParseExact(text3, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                            time = text4,
+                            pl = result3.ToString(),
+                            result = ((result3 > 0.0) ? "won" : ((result3 < 0.0) ? "lost" : "refund")),
+                            eventData = item3.EventData,
+                            sport = item2.Name,
+                            commission = text
+                        });
+                    }
+                    // Ten or more cells means a second bet. The first row becomes a "Trade"
+                    // summary holding the combined P/L and stake.
+                    if (htmlNodeCollection4.Count >= 10)
+                    {
+                        document2.LoadHtml(htmlNodeCollection4[num].OuterHtml.ToString());
+                        if (htmlNodeCollection4[num].OuterHtml.Contains("href"))
+                        {
+                            selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                            betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                                ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
+                                .Split(new char[] { '&' })[0];
+                        }
+                        else
+                        {
+                            selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                        }
+                        if (!string.IsNullOrEmpty(selectionName))
+                        {
+                            string text2 = htmlNodeCollection4[num + 1].InnerText;
+                            double result4 = 0.0;
+                            bool num4 = double.TryParse(text2, out result4);
+                            string odds2 = string.Empty;
+                            string text5 = string.Empty;
+                            string text6 = string.Empty;
+                            int num5 = num;
+                            if (!num4)
+                            {
+                                num5++;
+                            }
+                            num = num5 + 6;
+                            odds2 = htmlNodeCollection4[num5 + 1].InnerText;
+                            string stake2 = htmlNodeCollection4[num5 + 2].InnerText;
+                            string isLayBet2 = ((htmlNodeCollection4[num5 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                            if (htmlNodeCollection4[num5 + 4].InnerText.Trim().Contains(" "))
+                            {
+                                text5 = htmlNodeCollection4[num5 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                                text6 = htmlNodeCollection4[num5 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                            }
+                            if (string.IsNullOrEmpty(text5))
+                            {
+                                text5 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                                text6 = bfData.Last().time;
+                                betId = bfData.Last().betId + "_1";
+                            }
+                            double result5 = 0.0;
+                            double.TryParse(text, out result5);
+                            double result6 = 0.0;
+                            try
+                            {
+                                result6 = Convert.ToDouble(htmlNodeCollection4[num5 + 5].InnerText) - result5;
+                            }
+                            catch
+                            {
+                            }
+                            BetfairSettledBet betfairSettledBet = bfData.Last();
+                            BetfairSettledBet item4 = betfairSettledBet.Clone();
+                            // The commission is added back, so the summary P/L is first-bet P/L
+                            // plus second-bet P/L plus one commission.
+                            double num6 = Convert.ToDouble(betfairSettledBet.pl) + result6 + result5;
+                            betfairSettledBet.selectionName = "Trade";
+                            betfairSettledBet.pl = num6.ToString();
+                            betfairSettledBet.stake = (Convert.ToDouble(betfairSettledBet.stake) + Convert.ToDouble(stake2)).ToString();
+                            betfairSettledBet.odds = string.Empty;
+                            betfairSettledBet.result = ((num6 > 0.0) ? "won" : ((num6 < 0.0) ? "lost" : "refund"));
+                            // The copy of the first bet is kept as a detail row without P/L or
+                            // commission.
+                            item4.pl = string.Empty;
+                            item4.commission = string.Empty;
+                            bfData.Add(item4);
+                            bfData.Add(new BetfairSettledBet
+                            {
+                                betId = betfairSettledBet.betId,
+                                betRef = item3.BetType,
+                                selectionName = selectionName,
+                                odds = odds2,
+                                stake = stake2,
+                                isLayBet = isLayBet2,
+                                date = DateTime.ParseExact(text5, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                time = text6,
+                                result = ((result6 > 0.0) ? "won" : ((result6 < 0.0) ? "lost" : "refund")),
+                                eventData = item3.EventData,
+                                sport = item2.Name
+                            });
+                        }
+                    }
+                    // Fifteen or more cells means a third bet, which is folded into the same
+                    // summary.
+                    if (htmlNodeCollection4.Count >= 15)
+                    {
+                        document2.LoadHtml(htmlNodeCollection4[num].OuterHtml.ToString());
+                        if (htmlNodeCollection4[num].OuterHtml.Contains("href"))
+                        {
+                            selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                            betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                                ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
+                                .Split(new char[] { '&' })[0];
+                        }
+                        else
+                        {
+                            selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                        }
+                        if (!string.IsNullOrEmpty(selectionName))
+                        {
+                            string text2 = htmlNodeCollection4[num + 1].InnerText;
+                            double result7 = 0.0;
+                            bool num7 = double.TryParse(text2, out result7);
+                            string odds3 = string.Empty;
+                            string text7 = string.Empty;
+                            string text8 = string.Empty;
+                            int num8 = num;
+                            if (!num7)
+                            {
+                                num8++;
+                            }
+                            odds3 = htmlNodeCollection4[num8 + 1].InnerText;
+                            string stake3 = htmlNodeCollection4[num8 + 2].InnerText;
+                            string isLayBet3 = ((htmlNodeCollection4[num8 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                            if (htmlNodeCollection4[num8 + 4].InnerText.Trim().Contains(" "))
+                            {
+                                text7 = htmlNodeCollection4[num8 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                                text8 = htmlNodeCollection4[num8 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                            }
+                            if (string.IsNullOrEmpty(text7))
+                            {
+                                text7 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                                text8 = bfData.Last().time;
+                                betId = bfData.Last().betId + "_1";
+                            }
+                            double result8 = 0.0;
+                            double.TryParse(text, out result8);
+                            double result9 = 0.0;
+                            try
+                            {
+                                result9 = Convert.ToDouble(htmlNodeCollection4[num8 + 5].InnerText) - result8;
+                            }
+                            catch
+                            {
+                            }
+                            // After a two-bet trade, the summary sits three entries from the end,
+                            // before the two detail rows.
+                            BetfairSettledBet betfairSettledBet2 = bfData[bfData.Count() - 3];
+                            double num9 = Convert.ToDouble(betfairSettledBet2.pl) + result9 + result8;
+                            betfairSettledBet2.pl = num9.ToString();
+                            betfairSettledBet2.stake = (Convert.ToDouble(betfairSettledBet2.stake) + Convert.ToDouble(stake3)).ToString();
+                            betfairSettledBet2.result = ((num9 > 0.0) ? "won" : ((num9 < 0.0) ? "lost" : "refund"));
+                            bfData.Add(new BetfairSettledBet
+                            {
+                                betId = betfairSettledBet2.betId,
+                                betRef = item3.BetType,
+                                selectionName = selectionName,
+                                odds = odds3,
+                                stake = stake3,
+                                isLayBet = isLayBet3,
+                                date = DateTime.ParseExact(text7, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                time = text8,
+                                result = ((result9 > 0.0) ? "won" : ((result9 < 0.0) ? "lost" : "refund")),
+                                eventData = item3.EventData,
+                                sport = item2.Name
+                            });
+                        }
+                    }
+                }
+            }
+            string text9 = string.Empty;
+            foreach (BetfairSettledBet item5 in bfData)
+            {
+                if (item5.sport.ToLower().Contains("racing"))
+                {
+                    item5.eventData = item5.eventData.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (item5.betRef.StartsWith("R") ? (" " + item5.betRef.Split(new char[] { ' ' })[0]) : string.Empty);
+                    item5.betRef = ((!item5.betRef.ToLower().Contains("to be placed")) ? "Win" : "Place");
+                }
+                if (item5.selectionName == "Trade")
+                {
+                    item5.betRef = "Multi";
+                }
+                // This builds the same columns as the current loader.
+                text9 += Environment.NewLine + item5.date + "," + item5.time + ":00,Betfair," + item5.sport + ",," + item5.selectionName.Replace(",", "").Trim() + "," + item5.betRef + "," + item5.eventData + "," + item5.stake + "," + item5.odds + "," + item5.result + "," + item5.pl + ",," + item5.betId + ",,FALSE," + item5.isLayBet + "," + item5.commission;
+            }
+            return text9;
+        }
+
+        public async Task<string> LoadSettledBet()
+        {
+            string resultData = string.Empty;
+
+            List<BetfairSettledBet> selltedBetList = new List<BetfairSettledBet>();
+
+            #region get settled data per sport
+            string url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/sports";
+
+            // request data for sport
+            string ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd") + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd") + "T23:59\"}";
+            string responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
+            var sportResponse = JsonConvert.DeserializeObject<BetfairSports>(responce);
+            #endregion
+
+            // Three levels of requests are made: sports in the range, then markets per sport, then
+            // the individual bets per market.
+            foreach (var sportMain in sportResponse.Sports)
+            {
+                #region Get Settled data per Market
+                url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/markets";
+                // Request Data
+                 ReqData = $"{{\"startDate\":\"{startDate.ToString("yyyy-MM-dd")}T00:01\",\"endDate\":\"{endDate.ToString("yyyy-MM-dd")}T23:59\",\"eventTypeId\":\"{sportMain.EventTypeId}\",\"fromRecord\":0,\"pageSize\":500}}";
+                responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
+                if (!String.IsNullOrEmpty(responce))
+                {
+                    var response = JsonConvert.DeserializeObject<BetfairSettledBets>(responce);
+                    #endregion
+
+                    if (response.Markets != null)
+                    {
+
+                        foreach (var marketMain in response.Markets)
+                        {
+                            #region Get Data for each market
+                            url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/averageOdds";
+
+                            //Request Data
+                            ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd") + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd") + "T23:59\",\"marketId\":\"" + marketMain.MarketId + "\",\"fromRecord\":0,\"pageSize\":50}";
+                            responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
+                            var market = JsonConvert.DeserializeObject<BetfairAverageOdds>(responce);
+                            #endregion
+
+                            // One selection with one bet gives one row carrying the market's P/L
+                            // and commission.
+                            if (market.Selections.Count == 1 && market.Selections.First().AverageOdds.Count == 1)
+                            {
+                                var betOdds = market.Selections.First().AverageOdds.First();
+                                selltedBetList.Add(new BetfairSettledBet
+                                {
+                                    betId = market.MarketId,
+                                    betRef = market.MarketName,
+                                    selectionName = market.Selections.First().SelectionName,
+                                    odds = betOdds.OddsAmount,
+                                    stake = betOdds.Stake.ToString(),
+                                    isLayBet = betOdds.BetType.ToLower() == "lay" ? "True" : "False",
+                                    date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                    time = betOdds.PlacedDate.Split(' ')[1],
+                                    pl = marketMain.ProfitAndLoss.ToString(),
+                                    result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
+
+                                    eventData = market.EventDesc,
+                                    sport = sportMain.EventTypeName,
+                                    commission = marketMain.Commission.ToString(),
+
+                                });
+                            }
+                            else if (market.Selections.Count > 1 || market.Selections.First().AverageOdds.Count > 1)
+                            {
+                                // The date and time of the summary row come from the first bet of
+                                // the first selection.
+                                var betOdds = market.Selections.First().AverageOdds.First();
+                                selltedBetList.Add(new BetfairSettledBet
+                                {
+                                    betId = market.MarketId,
+                                    betRef = market.MarketName,
+                                    selectionName = "Trade",
+                                    odds = string.Empty,
+                                    stake = market.Selections.SelectMany(o => o.AverageOdds).Select(a => a.Stake).Sum().ToString(),
+                                    isLayBet = "False",
+                                    date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                    time = betOdds.PlacedDate.Split(' ')[1],
+                                    pl = marketMain.ProfitAndLoss.ToString(),
+                                    result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
+
+                                    eventData = market.EventDesc,
+                                    sport = sportMain.EventTypeName,
+                                    commission = marketMain.Commission.ToString(),
+
+                                });
+
+                                market.Selections?.ForEach(selection => selection.AverageOdds.ForEach(bet =>
+                                {
+                                    // Detail rows carry no P/L and no commission, so the market
+                                    // totals are counted only once, on the summary row. Each row's
+                                    // result still follows that bet's own P/L sign.
+                                    selltedBetList.Add(new BetfairSettledBet
+                                    {
+                                        betId = market.MarketId,
+                                        betRef = market.MarketName,
+                                        selectionName = selection.SelectionName,
+                                        odds = bet.OddsAmount,
+                                        stake = bet.Stake.ToString(),
+                                        isLayBet = bet.BetType.ToLower() == "lay" ? "True" : "False",
+                                        date = DateTime.ParseExact(bet.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                        time = bet.PlacedDate.Split(' ')[1],
+                                        result = bet.ProfitAndLoss > 0 ? "won" : bet.ProfitAndLoss < 0 ? "lost" : "refund",
+                                        eventData = market.EventDesc,
+                                        sport = sportMain.EventTypeName,
+                                    });
+                                }));
+
+                            }
+                        }
+                    }
+                }
+            }
+            foreach(var bet in selltedBetList)
+            {
+                if (bet.sport.ToLower().Contains("racing"))
+                {
+                    // Racing events are cut at " (". If the market name starts with "R", its first
+                    // word is appended. For example, "Ascot (GB) 5th" with the market "R3 2m Hcap"
+                    // becomes "Ascot R3".
+                    bet.eventData = bet.eventData.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (bet.betRef.StartsWith("R") ? (" " + bet.betRef.Split(' ').First()) : string.Empty);
+                    // For racing, the bet type becomes Place when the market name contains "to be
+                    // placed", and Win otherwise.
+                    bet.betRef = !bet.betRef.ToLower().Contains("to be placed") ? "Win" : "Place";
+                }
+                if(bet.selectionName=="Trade")
+                {
+                    // Summary rows get the bet type Multi. For racing this overrides Win/Place.
+                    bet.betRef = "Multi";
+                }
+                // Commas are stripped only from the selection name. Other fields containing commas
+                // would shift the CSV columns.
+                resultData += Environment.NewLine + bet.date+ "," + bet.time + ":00,Betfair,"+bet.sport+",,"+bet.selectionName.Replace(",","").Trim()+","+bet.betRef+","+bet.eventData+","+bet.stake+","+bet.odds+","+bet.result+","+bet.pl+",,"+bet.betId+",,FALSE,"+bet.isLayBet+","+bet.commission;
+            }
+            return resultData;
+        }
+
+        public async Task<string> LoadUnsettledBet()
+        {
+
+            string pageSource = await BetfairHelper.BetfairGetUnsettled("https://myactivity.betfair.com/activity/exchange/open", cookie, userAgent);
+            BetfairResponseUnsettled betfairResponseUnsettled = null;
+            // An empty response yields no rows rather than an error.
+            if (!string.IsNullOrEmpty(pageSource))
+            {
+                betfairResponseUnsettled = JsonConvert.DeserializeObject<BetfairResponseUnsettled>(pageSource);
+            }
+            string text = string.Empty;
+            if (betfairResponseUnsettled?.bets != null)
+            {
+                foreach (Bet item in betfairResponseUnsettled.bets)
+                {
+                    string date = DateTime.ParseExact(item.placedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/");
+                    string time = item.placedDate.Split(' ')[1].ToString();
+                    string isLayBet = ((item.side.ToLower() == "lay") ? "True" : "False");
+                    // The sport is the fifth '/'-separated segment (index 4) of marketLink.
+                    string sport = item.marketLink.Split('/')[4].ToString();
+                    if (sport.ToLower().Contains("racing"))
+                    {
+                        // The same racing rewrite is applied as for settled bets, but on the
+                        // fetched objects in place.
+                        item.eventDescription = item.eventDescription.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (item.marketName.StartsWith("R") ? (" " + item.marketName.Split(' ').First()) : string.Empty);
+                        item.marketName = ((!item.marketName.ToLower().Contains("to be placed")) ? "Win" : "Place");
+                    }
+                    // Open bets are written as Pending with a P/L of 0 and an empty commission.
+                    // The time is written without ":00", and the bet id keeps only the part after
+                    // its last ':'.
+                    text += Environment.NewLine + date + "," + time + ",Betfair," + sport + ",," + item.selectionName + "," + item.marketName + "," + item.eventDescription + "," + item.stake + "," + item.odds + ",Pending,0,," + item.betId.Split(':').Last() + ",,FALSE," + isLayBet + ",";
+                }
+            }
+            return text;
+        }
+    }
+}
