@@ -14,11 +14,11 @@ namespace Quavodor.Common.Quavodor
 {
     public class QuavodorApi
     {
-        public static async Task<string> Sync(string fileName, string csvData, string book, string token)
+        public static async Task<string> Sync(string fileName, string csvData, string sourceType, string token)
         {
             try
             {
-                var quavodorRequest = QuavodorRequest.Create(fileName, csvData, book);
+                var quavodorRequest = QuavodorRequest.Create(fileName, csvData, sourceType);
 
                 var request = await Task.Run(() => WebRequest.Create("https://quavodor.com/api/bets") as HttpWebRequest);
                 request.Headers.Add("Authorization", "Bearer " + token);

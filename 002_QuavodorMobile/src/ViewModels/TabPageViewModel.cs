@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using Quavodor.Common.AuthenticationClient;
 using Quavodor.Common.Quavodor;
 using Quavodor.Common.Tab;
 using Quavodor.Mobile.Models;

@@ -1,0 +1,12 @@
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
+
+namespace Quavodor.Stubs.Servers
+{
+    static class TabServer
+    {
+        public static void Map(WebApplication app, JToken data)
+        {
+        }
+    }
+}
