@@ -3,7 +3,6 @@
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Quavodor.Stubs.Servers
@@ -16,7 +15,7 @@ namespace Quavodor.Stubs.Servers
             {
                 string authorization = request.Headers.Authorization;
                 if (authorization == null || !authorization.StartsWith("Bearer ") || authorization.Substring(7).Trim().Length == 0)
-                    return Results.Json(new { status = "error", message = "Unauthorized: sign in first" }, statusCode: 401);
+                    return StandInServers.Json(new { status = "error", message = "Unauthorized: sign in first" }, 401);
 
                 var body = JObject.Parse(await StandInServers.ReadBody(request));
                 var upload = new Upload
@@ -26,7 +25,7 @@ namespace Quavodor.Stubs.Servers
                 };
                 lock (servers.Uploads)
                     servers.Uploads.Add(upload);
-                return Results.Json(new { status = "success", message = "Received " + upload.FileName });
+                return StandInServers.Json(new { status = "success", message = "Received " + upload.FileName });
             });
 
             app.MapGet("/site.example/cms/downloads/app.html", () => Results.Content(

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Quavodor.Stubs.Servers
@@ -62,6 +63,14 @@ namespace Quavodor.Stubs.Servers
         {
             var parts = daysAgo.Split(' ');
             return DateTime.Today.AddDays(-int.Parse(parts[0])).Add(TimeSpan.Parse(parts[1]));
+        }
+
+        /// <summary>
+        /// A JSON reply written by Json.NET, as the app reads it.
+        /// </summary>
+        public static IResult Json(object value, int statusCode = 200)
+        {
+            return Results.Content(JsonConvert.SerializeObject(value), "application/json", Encoding.UTF8, statusCode);
         }
 
         public static string NewToken()

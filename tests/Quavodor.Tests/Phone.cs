@@ -1,4 +1,5 @@
 using Plugin.Settings;
+using Quavodor.Mobile.ViewModels;
 using Quavodor.Stubs.Host;
 using Xamarin.Forms;
 using Xunit;
@@ -65,6 +66,48 @@ namespace Quavodor.Tests
             screen.Tap("Login");
             WaitUntil(() => Application.Current.MainPage is TabbedPage);
             return screen;
+        }
+
+        /// <summary>
+        /// The view model of the page on screen.
+        /// </summary>
+        public static BasePageViewModel ViewModel
+        {
+            get
+            {
+                var page = Application.Current.MainPage;
+                while (page is TabbedPage || page is NavigationPage)
+                    page = page is TabbedPage tabs ? tabs.CurrentPage : ((NavigationPage)page).CurrentPage;
+                return (BasePageViewModel)page.BindingContext;
+            }
+        }
+
+        /// <summary>
+        /// Signs in, opens the bookmaker's tab, types the credentials and taps Sync; returns the
+        /// status once the sync has ended.
+        /// </summary>
+        public static string Sync(string tab, string username, string password, DateTime? start = null, params string[] answers)
+        {
+            var screen = SignedIn();
+            screen.SelectTab(tab);
+            screen.Type("Username:", username);
+            screen.Type("Password:", password);
+            if (start != null)
+                screen.Type("Start Date:", start.Value.ToString("dd/MM/yyyy"));
+            lock (Dialogs)
+                foreach (var answer in answers)
+                    Answers.Enqueue(answer);
+            screen.Tap("Sync");
+            WaitUntil(() => !ViewModel.IsBusy, 300);
+            return ViewModel.Status;
+        }
+
+        /// <summary>
+        /// The rows of the CSV saved today for the bookmaker, without the header.
+        /// </summary>
+        public static string[] SavedRows(string filePrefix)
+        {
+            return File.ReadAllLines(Path.Combine(platform.CsvFolder, filePrefix + "_" + DateTime.Now.ToString("ddMMyyyy") + ".csv")).Skip(1).ToArray();
         }
 
         public static string Dialog(int index)
