@@ -88,6 +88,12 @@ namespace Quavodor.Tests
         /// </summary>
         public static string Sync(string tab, string username, string password, DateTime? start = null, params string[] answers)
         {
+            TapSync(tab, username, password, start, answers);
+            return WaitForSync();
+        }
+
+        public static Screen TapSync(string tab, string username, string password, DateTime? start = null, params string[] answers)
+        {
             var screen = SignedIn();
             screen.SelectTab(tab);
             screen.Type("Username:", username);
@@ -98,6 +104,11 @@ namespace Quavodor.Tests
                 foreach (var answer in answers)
                     Answers.Enqueue(answer);
             screen.Tap("Sync");
+            return screen;
+        }
+
+        public static string WaitForSync()
+        {
             WaitUntil(() => !ViewModel.IsBusy, 300);
             return ViewModel.Status;
         }
