@@ -91,7 +91,6 @@ namespace Quavodor.Stubs.Host
         public Application StartApp()
         {
             App = new App();
-            Application.Current = App;
             Screen = new Screen(App);
             App.PropertyChanged += (sender, e) =>
             {
