@@ -88,6 +88,7 @@ namespace Quavodor.Tests
             screen.Tap("LogOut");
 
             Phone.WaitUntil(() => StoredLogin()["IdToken"]?.Type == JTokenType.Null);
+            Phone.WaitUntil(() => Application.Current.MainPage is LoginPage);
             Phone.Start().Tap("Login");
             Phone.WaitUntil(() => Phone.Dialog(0) != null);
             Assert.Equal("Sign in at login.site-au.example Email", Phone.Dialog(0));

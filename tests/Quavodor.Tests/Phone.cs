@@ -121,6 +121,14 @@ namespace Quavodor.Tests
             return File.ReadAllLines(Path.Combine(platform.CsvFolder, filePrefix + "_" + DateTime.Now.ToString("ddMMyyyy") + ".csv")).Skip(1).ToArray();
         }
 
+        /// <summary>
+        /// The text of the app's plain settings file.
+        /// </summary>
+        public static string StoredSettings()
+        {
+            return File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quavodor", "settings.json"));
+        }
+
         public static string Dialog(int index)
         {
             lock (Dialogs)

@@ -149,18 +149,18 @@ namespace Quavodor.Mobile.ViewModels
 
         /// <summary>
         /// Resetting the stored result to an empty AuthenticationResult leaves no usable IdToken,
-        /// so the next launch goes through full authentication again.
+        /// so the next sign-in goes through full authentication again.
         /// </summary>
         private async void LogoutAction()
         {
-            if (await Application.Current.MainPage.DisplayAlert("Logout ", "Would you like to logout and Close the Application", "Yes", "No"))
+            if (await Application.Current.MainPage.DisplayAlert("Logout ", "Would you like to logout", "Yes", "No"))
             {
                 await Application.Current.MainPage.DisplayAlert("Quavodor !", "Please Logout Quavodor from your default browser as well", "Ok");
 
                 Settings.authenticationResult = new AuthenticationResult();
                 // Browser sign-in state is separate from the app's, which is why the user is asked
-                // to log out there too.
-                Process.GetCurrentProcess().CloseMainWindow();
+                // to log out there too. A phone app can't close itself, so the login page is shown.
+                Application.Current.MainPage = new LoginPage();
             }
         }
     }

@@ -30,8 +30,9 @@ namespace Quavodor.Mobile.ViewModels
 
         public string Bet365UserName
         {
-            // Credentials are read straight from local settings on every access; an unset key
-            // yields an empty string, which CanSync treats as missing.
+            // Credentials are read on every access, the username from local settings and the
+            // password from secure storage; an unset key yields an empty string, which CanSync
+            // treats as missing.
             get => AppSettings.GetValueOrDefault(nameof(Bet365UserName), string.Empty);
             set
             {
@@ -43,10 +44,10 @@ namespace Quavodor.Mobile.ViewModels
 
         public string Bet365Password
         {
-            get => AppSettings.GetValueOrDefault(nameof(Bet365Password), string.Empty);
+            get => SecureStorage.GetAsync(nameof(Bet365Password)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(Bet365Password), value);
+                SecureStorage.SetAsync(nameof(Bet365Password), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }

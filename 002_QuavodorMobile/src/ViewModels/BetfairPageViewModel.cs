@@ -39,10 +39,10 @@ namespace Quavodor.Mobile.ViewModels
 
         public string BetfairPassword
         {
-            get => AppSettings.GetValueOrDefault(nameof(BetfairPassword), string.Empty);
+            get => SecureStorage.GetAsync(nameof(BetfairPassword)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(BetfairPassword), value);
+                SecureStorage.SetAsync(nameof(BetfairPassword), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }

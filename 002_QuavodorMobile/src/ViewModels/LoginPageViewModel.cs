@@ -78,6 +78,7 @@ namespace Quavodor.Mobile.ViewModels
                 }
                 catch (Exception e)
                 {
+                    await Application.Current.MainPage.DisplayAlert("Quavodor !", e.Message, "Ok");
                 }
                 IsBusy = false;
             }

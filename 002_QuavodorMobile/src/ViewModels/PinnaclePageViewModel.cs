@@ -39,10 +39,10 @@ namespace Quavodor.Mobile.ViewModels
 
         public string PinnaclePassword
         {
-            get => AppSettings.GetValueOrDefault(nameof(PinnaclePassword), string.Empty);
+            get => SecureStorage.GetAsync(nameof(PinnaclePassword)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(PinnaclePassword), value);
+                SecureStorage.SetAsync(nameof(PinnaclePassword), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }

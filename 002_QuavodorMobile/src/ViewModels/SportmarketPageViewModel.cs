@@ -39,10 +39,10 @@ namespace Quavodor.Mobile.ViewModels
 
         public string SportmarketPassword
         {
-            get => AppSettings.GetValueOrDefault(nameof(SportmarketPassword), string.Empty);
+            get => SecureStorage.GetAsync(nameof(SportmarketPassword)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(SportmarketPassword), value);
+                SecureStorage.SetAsync(nameof(SportmarketPassword), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }

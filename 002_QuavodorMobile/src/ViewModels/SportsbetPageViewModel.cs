@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Xamarin.Forms;
 using Quavodor.Mobile.Views;
 using System.Linq.Expressions;
@@ -42,10 +43,10 @@ namespace Quavodor.Mobile.ViewModels
 
         public string SportsbetPassword
         {
-            get => AppSettings.GetValueOrDefault(nameof(SportsbetPassword), string.Empty);
+            get => SecureStorage.GetAsync(nameof(SportsbetPassword)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(SportsbetPassword), value);
+                SecureStorage.SetAsync(nameof(SportsbetPassword), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }
@@ -144,10 +145,10 @@ namespace Quavodor.Mobile.ViewModels
                     if (!string.IsNullOrEmpty(storage?.ui?.user?.session?.accessToken))
                     {
                         var token = storage.ui.user.session.accessToken;
-                        // Dates are passed as dd/MM/yyyy; the Replace turns dashes into slashes
-                        // for cultures whose date separator is "-". The end is moved forward a day
-                        // as with the other bookmakers.
-                        var api = new SportsBetApi(token, StartDateTime.ToString("dd/MM/yyyy").Replace("-", "/"), EndDateTime.AddDays(1).ToString("dd/MM/yyyy").Replace("-", "/"));
+                        // Dates are passed as dd/MM/yyyy in the invariant culture, whatever the
+                        // device's date separator or calendar. The end is moved forward a day as
+                        // with the other bookmakers.
+                        var api = new SportsBetApi(token, StartDateTime.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), EndDateTime.AddDays(1).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
                         Status = "Loading Sportsbet Settled Bets...";
 
                         string resultsCSV = await api.GenerateSportsBetCSVString();

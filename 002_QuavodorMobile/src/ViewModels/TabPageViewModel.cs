@@ -5,6 +5,7 @@ using Plugin.Settings.Abstractions;
 using Quavodor.Common.Quavodor;
 using Quavodor.Common.Tab;
 using Quavodor.Mobile.Models;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Application = Xamarin.Forms.Application;
 
@@ -34,10 +35,10 @@ namespace Quavodor.Mobile.ViewModels
         public string TabPassword
         {
             get =>
-                AppSettings.GetValueOrDefault(nameof(TabPassword), string.Empty);
+                SecureStorage.GetAsync(nameof(TabPassword)).Result ?? string.Empty;
             set
             {
-                AppSettings.AddOrUpdateValue(nameof(TabPassword), value);
+                SecureStorage.SetAsync(nameof(TabPassword), value).Wait();
                 ((Command)SyncCommand).ChangeCanExecute();
             }
         }
