@@ -1,7 +1,8 @@
 // Stand-in for Betfair's login (identitysso.betfair.com), with the verification code step for the
 // accounts that have one, and for the exchange's activity pages (myactivity.betfair.com): profit and
 // loss by sport, market and bet, and the open bets. A market's profit and loss and commission are
-// worked out from its bets in the data file.
+// worked out from its bets in the data file. A page of markets holds at most the data file's
+// marketsPageSize, however many are asked for.
 using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.AspNetCore.Builder;
@@ -72,6 +73,7 @@ namespace Quavodor.Stubs.Servers
         public static void Map(WebApplication app, JToken data)
         {
             var accounts = data["accounts"].ToObject<List<Account>>();
+            var marketsPageSize = (int?)data["marketsPageSize"] ?? 500;
             var pendingLogins = new ConcurrentDictionary<string, Account>();
             var sessions = new ConcurrentDictionary<string, Account>();
 
@@ -143,7 +145,7 @@ namespace Quavodor.Stubs.Servers
                     return Results.StatusCode(401);
                 var query = JObject.Parse(await StandInServers.ReadBody(request));
                 var markets = InRange(account, query).Where(m => m.sportId == (string)query["eventTypeId"])
-                    .Skip((int)query["fromRecord"]).Take((int)query["pageSize"]);
+                    .Skip((int)query["fromRecord"]).Take(Math.Min((int)query["pageSize"], marketsPageSize));
                 return StandInServers.Json(new
                 {
                     markets = markets.Select(m => new { m.marketId, m.marketName, profitAndLoss = Math.Round(m.Gross - m.Commission, 2), commission = m.Commission })

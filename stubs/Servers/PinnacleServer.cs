@@ -1,6 +1,6 @@
 // Stand-in for Pinnacle's API (api.pinnacle.com): every route takes Basic credentials of a data file
 // account; it answers the sports, a sport's leagues and the account's settled bets placed in a
-// window.
+// window, at most the data file's pageSize of them to a reply, from the record asked for.
 using System.Globalization;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -26,6 +26,7 @@ namespace Quavodor.Stubs.Servers
             var accounts = data["accounts"].ToObject<List<Account>>();
             var sports = (JArray)data["sports"];
             var leagues = (JObject)data["leagues"];
+            var pageSize = (int?)data["pageSize"] ?? 1000;
 
             Account AccountOf(HttpRequest request)
             {
@@ -44,7 +45,7 @@ namespace Quavodor.Stubs.Servers
             app.MapGet(Host + "/v2/leagues", (HttpRequest request, int sportid) =>
                 AccountOf(request) == null ? Unauthorized() : StandInServers.Json(new { leagues = leagues[sportid.ToString()] ?? new JArray() }));
 
-            app.MapGet(Host + "/v3/bets", (HttpRequest request, string betlist, string fromDate, string toDate) =>
+            app.MapGet(Host + "/v3/bets", (HttpRequest request, string betlist, string fromDate, string toDate, int? fromRecord) =>
             {
                 var account = AccountOf(request);
                 if (account == null)
@@ -63,16 +64,19 @@ namespace Quavodor.Stubs.Servers
                     })
                     .Where(bet => (DateTime)bet["placedAt"] >= from && (DateTime)bet["placedAt"] < to)
                     .ToList();
-                var straightBets = InWindow(account.straightBets);
-                var parlayBets = InWindow(account.parlayBets);
+                // The records of the window, straight bets first, and the page of them asked for.
+                var records = InWindow(account.straightBets).Select(bet => (straight: true, bet))
+                    .Concat(InWindow(account.parlayBets).Select(bet => (straight: false, bet))).ToList();
+                var first = fromRecord ?? 0;
+                var page = records.Skip(first).Take(pageSize).ToList();
                 return StandInServers.Json(new
                 {
-                    moreAvailable = false,
-                    pageSize = 1000,
-                    fromRecord = 0,
-                    toRecord = straightBets.Count + parlayBets.Count - 1,
-                    straightBets,
-                    parlayBets
+                    moreAvailable = records.Count > first + page.Count,
+                    pageSize,
+                    fromRecord = first,
+                    toRecord = first + page.Count - 1,
+                    straightBets = page.Where(r => r.straight).Select(r => r.bet),
+                    parlayBets = page.Where(r => !r.straight).Select(r => r.bet)
                 });
             });
         }

@@ -42,6 +42,11 @@ namespace Quavodor.Stubs.Servers
             public string placed;
             public double stake;
             public double price;
+            /// <summary>
+            /// The fill's own result where it differs from the order's, such as open while not yet
+            /// reconciled.
+            /// </summary>
+            public string result;
         }
 
         public static void Map(WebApplication app, JToken data)
@@ -80,9 +85,10 @@ namespace Quavodor.Stubs.Servers
 
         static string Line(Order order, Fill fill, int index, DateTime placed)
         {
-            var pnl = order.result == "won" ? fill.stake * (fill.price - 1) : order.result == "lost" ? -fill.stake : 0;
-            var reconciled = order.result == "open" ? string.Empty : pnl.ToString("0.00", CultureInfo.InvariantCulture);
-            var status = order.result == "open" ? "open" : order.result == "void" ? "void" : "settled";
+            var result = fill.result ?? order.result;
+            var pnl = result == "won" ? fill.stake * (fill.price - 1) : result == "lost" ? -fill.stake : 0;
+            var reconciled = result == "open" ? string.Empty : pnl.ToString("0.00", CultureInfo.InvariantCulture);
+            var status = result == "open" ? "open" : result == "void" ? "void" : "settled";
             var betType = order.betType.Contains(",") ? "\"" + order.betType + "\"" : order.betType;
             return string.Join(",", order.orderId, placed.ToString("yyyy-MM-dd HH:mm:ss"), "punter", "G" + order.orderId + "-" + index, "B" + order.orderId + "-" + index,
                 order.competition, placed.Date.AddDays(1).ToString("yyyy-MM-dd"), order.sport, order.homeTeam, order.awayTeam, betType, status, "pin", "main", "EUR",

@@ -2,11 +2,15 @@
 // site's pages): one in-process ASP.NET Core server on 127.0.0.1 that serves the accounts and bets
 // of a data file. Start registers a creator for "https://" so that each https://HOST/PATH?QUERY the
 // process requests goes to http://127.0.0.1:PORT/HOST/PATH?QUERY; every route begins with its host.
+// As web servers do, it compresses a reply with deflate when the request accepts that encoding.
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.ResponseCompression;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,7 +34,13 @@ namespace Quavodor.Stubs.Servers
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Services.AddResponseCompression(options =>
+            {
+                options.Providers.Add<DeflateCompressionProvider>();
+                options.MimeTypes = ResponseCompressionDefaults.MimeTypes.Concat(new[] { "text/csv" });
+            });
             var app = builder.Build();
+            app.UseResponseCompression();
 
             var servers = new StandInServers();
             QuavodorServer.Map(app, servers);
@@ -46,6 +56,16 @@ namespace Quavodor.Stubs.Servers
             // Registered once a process; a later Start only moves where the creator points.
             WebRequest.RegisterPrefix("https://", new RoutingCreator());
             return servers;
+        }
+
+        /// <summary>
+        /// HTTP's deflate encoding: zlib data (RFC 1950).
+        /// </summary>
+        class DeflateCompressionProvider : ICompressionProvider
+        {
+            public string EncodingName => "deflate";
+            public bool SupportsFlush => true;
+            public Stream CreateStream(Stream outputStream) => new ZLibStream(outputStream, CompressionLevel.Fastest, true);
         }
 
         class RoutingCreator : IWebRequestCreate

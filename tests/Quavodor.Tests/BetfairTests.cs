@@ -22,6 +22,7 @@ namespace Quavodor.Tests
                 "Betfair,horse-racing,,Fast Lane,Win,Flemington R5,10.00,6,Pending,0,,3000001,,FALSE,False,",
             }, Phone.SavedRows("Betfair").Select(row => row.Split(',', 3)[2]));
             Assert.StartsWith("Betfair_", Phone.Platform.Servers.Uploads.Last().FileName);
+            Assert.DoesNotContain("bfpass2", Phone.StoredSettings());
         }
 
         [Fact]

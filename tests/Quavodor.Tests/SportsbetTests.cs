@@ -1,3 +1,4 @@
+using System.Globalization;
 using Quavodor.Mobile.Services.Interfaces;
 using Quavodor.Stubs.Host;
 using Xamarin.Forms;
@@ -22,6 +23,8 @@ namespace Quavodor.Tests
         [Fact]
         public void SyncAfterTheWebLogin()
         {
+            // A phone set to German writes dates with dots and decimals with commas.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var screen = SyncUntilTheWebLogin();
             screen.Type("username", "sbpunter");
             screen.Type("password", "sbpass");
@@ -35,6 +38,7 @@ namespace Quavodor.Tests
             Assert.Contains("Sportsbet,,,Panthers ,Head to Head,Panthers v Roosters,12,1.80,Pending,0,false,7030,,,,,", rows);
             Assert.Contains("Sportsbet,,,Lakers Heat Kings ,Multi,Multi Bet,15,6.40,Lost,-15,false,7026,,,,,", rows);
             Assert.StartsWith("Sportsbet_", Phone.Platform.Servers.Uploads.Last().FileName);
+            Assert.DoesNotContain("sbpass", Phone.StoredSettings());
 
             // The web login is kept: a second sync needs none.
             Phone.Sync("SBET", "sbpunter", "sbpass", null, "ok");

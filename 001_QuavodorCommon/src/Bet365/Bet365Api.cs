@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Net;
@@ -54,9 +55,9 @@ namespace Quavodor.Common.Bet365
                 headers.Add("Pragma: no-cache");
                 headers.Add("X-Requested-With: XMLHttpRequest");
 
-                // uid was just cleared, so txtTKN is always sent empty here. The body is encoded
-                // as ASCII below, so any non-ASCII characters in the fields become '?'.
-                string postString = "txtUsername=" + username + "&txtPassword=" + Uri.EscapeDataString(password) + "&txtTKN=" + uid + "&txtType=47&DeviceId=&platform=2";
+                // uid was just cleared, so txtTKN is always sent empty here. The username and
+                // password are escaped, so the ASCII body below carries any character they hold.
+                string postString = "txtUsername=" + Uri.EscapeDataString(username) + "&txtPassword=" + Uri.EscapeDataString(password) + "&txtTKN=" + uid + "&txtType=47&DeviceId=&platform=2";
                 ASCIIEncoding ascii = new ASCIIEncoding();
                 byte[] postBytes = ascii.GetBytes(postString);
                 getRequest.ContentLength = postBytes.Length;
@@ -139,8 +140,9 @@ namespace Quavodor.Common.Bet365
 
         /// <summary>
         /// Builds CSV text in the import column order of the header below. There is one row per
-        /// single bet. A multi gets one summary row followed by one row per leg. If anything
-        /// throws, the rows built so far are still returned.
+        /// single bet. A multi gets one summary row followed by one row per leg. A history request
+        /// that failed on every try throws its WebException; if anything else throws, the rows
+        /// built so far are still returned.
         /// </summary>
         public async Task<string> LoadBets()
         {
@@ -154,10 +156,10 @@ namespace Quavodor.Common.Bet365
 
                 // The range is pulled 10 seconds inward from midnight at both ends. For example,
                 // 05/03/2024 to 07/03/2024 becomes "05/03/2024 00:00:10" to "06/03/2024 23:59:50".
-                // The end date's own day is therefore excluded. Replace turns '-' separators into
-                // '/' for cultures that print dashes.
-                string _startDate = startDate.Date.AddSeconds(10).ToString("dd/MM/yyyy HH:mm:ss").Replace("-", "/");
-                string _endDate = endDate.Date.AddSeconds(-10).ToString("dd/MM/yyyy HH:mm:ss").Replace("-", "/");
+                // The end date's own day is therefore excluded. The invariant culture keeps the
+                // '/' separators and the Gregorian year whatever the device's culture.
+                string _startDate = startDate.Date.AddSeconds(10).ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                string _endDate = endDate.Date.AddSeconds(-10).ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
                 // Status 1 is queried first, then status 0. Bets whose betRef is already collected
                 // are skipped, so the first query wins for any bet that appears in both.
@@ -169,9 +171,9 @@ namespace Quavodor.Common.Bet365
                     double plan = 0;
                     string status = "", type = "", fixture = "";
                     // result has the form "status#type#event#selection#odds~" for each leg, as
-                    // built by getBetRefWithCashout. A single leg means a single bet. When result
-                    // is null, Split throws and the outer catch stops the whole export.
-                    string[] result = myBet.result.Split(new string[] { "~" }, StringSplitOptions.RemoveEmptyEntries);
+                    // built by getBetRefWithCashout. A single leg means a single bet. A bet whose
+                    // confirmation gave no result has no legs and writes no row.
+                    string[] result = (myBet.result ?? string.Empty).Split(new string[] { "~" }, StringSplitOptions.RemoveEmptyEntries);
                     if (result.Length == 1)
                     {
                         string[] resultVar = result[0].Split('#');
@@ -182,10 +184,10 @@ namespace Quavodor.Common.Bet365
                             // a stake of 10 gives 15. Placed is reported as Lost at minus the
                             // stake. Any other status becomes Pending with P/L 0.
                             if (status == "Won")
-                                plan = Convert.ToDouble(myBet.returnAmount) - Convert.ToDouble(myBet.stake);
+                                plan = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
                             else if (status == "Lost" || status == "Placed")
                             {
-                                plan = (-1 * Convert.ToDouble(myBet.stake));
+                                plan = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
                                 status = "Lost";
                             }
                             else
@@ -204,12 +206,12 @@ namespace Quavodor.Common.Bet365
                             }
                         }
                         // Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes
-                        resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,," + myBet.selectionName.Replace(",", "").Trim() + "," + type + "," + fixture + "," + myBet.stake + "," + myBet.odds + "," + status + "," + plan.ToString() + ",," + myBet.betRef + ",,FALSE,FALSE,";
+                        resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,," + myBet.selectionName.Replace(",", "").Trim() + "," + type + "," + fixture + "," + myBet.stake + "," + myBet.odds + "," + status + "," + plan.ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
                     }
                     else
                     {
-                        // A multi starts as Won and any Lost or Placed leg flips it to Lost. Legs
-                        // with other statuses leave the summary as Won.
+                        // A multi starts as Won and any Lost or Placed leg flips it to Lost. A leg
+                        // still open makes a multi with no lost leg Pending, with a P/L of 0.
                         var allFinalStatus = "Won";
                         var allFinalOdds = (double)1;
                         var allEventNames = string.Empty;
@@ -220,13 +222,15 @@ namespace Quavodor.Common.Bet365
                             try
                             {
                                 if (status == "Won")
-                                    plan = Convert.ToDouble(myBet.returnAmount);
+                                    plan = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
                                 else if (status == "Lost" || status == "Placed")
                                 {
                                     allFinalStatus = "Lost";
                                     status = "Lost";
-                                    plan = (-1 * Convert.ToDouble(myBet.stake));
+                                    plan = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
                                 }
+                                else if (allFinalStatus == "Won")
+                                    allFinalStatus = "Pending";
                             }
                             catch { }
 
@@ -243,7 +247,7 @@ namespace Quavodor.Common.Bet365
                                 // The combined odds are the product of the leg odds. For example,
                                 // 2.0 × 1.5 × 1.8 gives 5.40. If a leg's odds fail to parse,
                                 // TryParse yields 0 and the product becomes 0.
-                                double.TryParse(resultVar[4], out currentOdds);
+                                double.TryParse(resultVar[4], NumberStyles.Float, CultureInfo.InvariantCulture, out currentOdds);
                                 allFinalOdds *= currentOdds;
                             }
                             // Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes
@@ -254,20 +258,20 @@ namespace Quavodor.Common.Bet365
                         // with any unparsable leg, and the leg rows are dropped with them.
                         if (allFinalOdds > (double)1)
                         {
-                            resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,,,Multi,Multi," + myBet.stake + "," + allFinalOdds.ToString("0.00") + "," + allFinalStatus + "," + plan.ToString() + ",," + myBet.betRef + ",,FALSE,FALSE,";
+                            resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,,,Multi,Multi," + myBet.stake + "," + allFinalOdds.ToString("0.00", CultureInfo.InvariantCulture) + "," + allFinalStatus + "," + (allFinalStatus == "Pending" ? 0 : plan).ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
                             resultData += allEventNames;
                         }
                     }
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e) when (!(e is WebException)) { }
             return resultData;
         }
 
         /// <summary>
         /// Fetches the first history page for one bet status, then follows the continuation tokens.
         /// A full pass that completes returns at once. Any exception before that restarts from the
-        /// first page, up to retryApiCount times.
+        /// first page, up to retryApiCount times; when every try failed, a WebException is thrown.
         /// </summary>
         public async Task getSettledBets(int status, int days, string startDate, string endDate)
         {
@@ -385,9 +389,9 @@ namespace Quavodor.Common.Bet365
                         }
                         catch
                         {
-                            // A failure during paging ends the whole call, keeping the bets
-                            // already collected, without retrying from the first page.
-                            return;
+                            // A page that failed on every try fails this pass, which then starts
+                            // again from the first page; bets already collected are not added twice.
+                            throw;
                         }
                         await Task.Delay(random.Next(5, 10) * 1000);
                     }
@@ -398,11 +402,13 @@ namespace Quavodor.Common.Bet365
                 {
                 }
             }
+            throw new WebException("Bet365 history could not be loaded");
         }
 
         /// <summary>
         /// Posts one continuation request and returns the next page's token, or null when there are
-        /// no more pages. The page argument is not sent in the request.
+        /// no more pages; a WebException when every try failed. The page argument is not sent in
+        /// the request.
         /// </summary>
         public async Task<string> postSettledBets(int status, int days, string startDate, string endDate, string inToken, string verificationToken, int page)
         {
@@ -514,9 +520,8 @@ namespace Quavodor.Common.Bet365
                 }
                 catch (Exception e) { }
             }
-            // Reached only after every try has failed. outToken is still null then, which stops
-            // the caller's paging loop.
-            return outToken;
+            // Reached only after every try has failed.
+            throw new WebException("Bet365 history could not be loaded");
         }
     }
 }

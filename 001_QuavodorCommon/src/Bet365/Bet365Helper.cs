@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Net;
@@ -34,8 +35,8 @@ namespace Quavodor.Common.Bet365
                 if (end < 2)
                     end = 2;
                 DaysLeftToKeepBets = DaysLeftToKeepBets - randomNumberOfDays - 1;
-                string startDate = Bet365CommanProperty.BetDay.AddDays(-1 * start).ToString("dd/MM/yyyy").Replace("-", "/") + " 00:00:00";
-                string endDate = Bet365CommanProperty.BetDay.AddDays(-1 * end).ToString("dd/MM/yyyy").Replace("-", "/") + " 23:59:59";
+                string startDate = Bet365CommanProperty.BetDay.AddDays(-1 * start).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 00:00:00";
+                string endDate = Bet365CommanProperty.BetDay.AddDays(-1 * end).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 23:59:59";
                 randomDates.Add(startDate + "|" + endDate);
             }
             return randomDates;

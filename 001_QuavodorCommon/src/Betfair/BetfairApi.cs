@@ -113,7 +113,9 @@ namespace Quavodor.Common.Betfair
                 HttpWebResponse httpWebResponse = (HttpWebResponse)await myRequest.GetResponseAsync();
                 cookie.Add(httpWebResponse.Cookies);
                 location = httpWebResponse.Headers.GetValues("Location")?.FirstOrDefault();
-                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie");
+                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie") ?? new string[0];
+                // Only the headers and cookies of the reply are used, so it is released here.
+                httpWebResponse.Dispose();
                 // Stops at the first Set-Cookie header that carries an ssoid. Later ones are
                 // ignored.
                 for (int i = 0; ssoid == string.Empty && i < headers.Length; i++)
@@ -137,6 +139,7 @@ namespace Quavodor.Common.Betfair
                     myRequest2.UserAgent = userAgent;
                     httpWebResponse = (HttpWebResponse)await myRequest2.GetResponseAsync();
                     cookie.Add(httpWebResponse.Cookies);
+                    httpWebResponse.Dispose();
                     IsTokenAuth = true;
                 }
                 // Login counts as successful either when a session id came back or when the code
@@ -146,10 +149,11 @@ namespace Quavodor.Common.Betfair
                     return true;
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 // GetResponseAsync can throw for a redirect status. Here the 302 gets the same
-                // verification-code handling as the normal path.
+                // verification-code handling as the normal path. A failure with no reply, such as
+                // a timeout, is handled as any other failure below.
                 HttpWebResponse httpWebResponse2 = (HttpWebResponse)ex.Response;
                 cookie.Add(httpWebResponse2.Cookies);
                 if (httpWebResponse2.StatusCode == HttpStatusCode.Found)
@@ -212,14 +216,15 @@ namespace Quavodor.Common.Betfair
                     stream.Write(postBytes, 0, postBytes.Length);
                 }
                 HttpWebResponse httpWebResponse = (HttpWebResponse)await myRequest.GetResponseAsync();
-                new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))
+                    reader.ReadToEnd();
                 location = httpWebResponse.Headers.GetValues("Location")?.FirstOrDefault();
                 // Being sent back to the verification page means the code was not accepted.
                 if (!string.IsNullOrEmpty(location) && location.Contains("login-verificationcode"))
                 {
                     return false;
                 }
-                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie");
+                string[] headers = httpWebResponse.Headers.GetValues("Set-Cookie") ?? new string[0];
                 for (int i = 0; ssoid == string.Empty && i < headers.Length; i++)
                 {
                     if (headers[i].Contains("ssoid="))
@@ -235,13 +240,13 @@ namespace Quavodor.Common.Betfair
                     return true;
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 // A redirect reply can arrive as an exception. Its Set-Cookie headers are searched
-                // for the session id in the same way.
+                // for the session id in the same way. A failure with no reply is handled below.
                 HttpWebResponse httpWebResponse2 = (HttpWebResponse)ex.Response;
                 cookie.Add(httpWebResponse2.Cookies);
-                string[] headers2 = httpWebResponse2.Headers.GetValues("Set-Cookie");
+                string[] headers2 = httpWebResponse2.Headers.GetValues("Set-Cookie") ?? new string[0];
                 for (int i = 0; ssoid == string.Empty && i < headers2.Length; i++)
                 {
                     if (headers2[i].Contains("ssoid="))
@@ -657,7 +662,7 @@ namespace Quavodor.Common.Betfair
             string url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/sports";
 
             // request data for sport
-            string ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd") + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd") + "T23:59\"}";
+            string ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59\"}";
             string responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
             var sportResponse = JsonConvert.DeserializeObject<BetfairSports>(responce);
             #endregion
@@ -666,103 +671,114 @@ namespace Quavodor.Common.Betfair
             // the individual bets per market.
             foreach (var sportMain in sportResponse.Sports)
             {
-                #region Get Settled data per Market
-                url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/markets";
-                // Request Data
-                 ReqData = $"{{\"startDate\":\"{startDate.ToString("yyyy-MM-dd")}T00:01\",\"endDate\":\"{endDate.ToString("yyyy-MM-dd")}T23:59\",\"eventTypeId\":\"{sportMain.EventTypeId}\",\"fromRecord\":0,\"pageSize\":500}}";
-                responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
-                if (!String.IsNullOrEmpty(responce))
+                // A sport's markets come a page at a time: each page starts after the markets
+                // already read, until a page brings none.
+                int fromRecord = 0;
+                int pageCount;
+                do
                 {
-                    var response = JsonConvert.DeserializeObject<BetfairSettledBets>(responce);
-                    #endregion
-
-                    if (response.Markets != null)
+                    pageCount = 0;
+                    #region Get Settled data per Market
+                    url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/markets";
+                    // Request Data
+                     ReqData = $"{{\"startDate\":\"{startDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}T00:01\",\"endDate\":\"{endDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}T23:59\",\"eventTypeId\":\"{sportMain.EventTypeId}\",\"fromRecord\":{fromRecord},\"pageSize\":500}}";
+                    responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
+                    if (!String.IsNullOrEmpty(responce))
                     {
+                        var response = JsonConvert.DeserializeObject<BetfairSettledBets>(responce);
+                        #endregion
 
-                        foreach (var marketMain in response.Markets)
+                        if (response.Markets != null)
                         {
-                            #region Get Data for each market
-                            url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/averageOdds";
+                            pageCount = response.Markets.Count;
 
-                            //Request Data
-                            ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd") + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd") + "T23:59\",\"marketId\":\"" + marketMain.MarketId + "\",\"fromRecord\":0,\"pageSize\":50}";
-                            responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
-                            var market = JsonConvert.DeserializeObject<BetfairAverageOdds>(responce);
-                            #endregion
-
-                            // One selection with one bet gives one row carrying the market's P/L
-                            // and commission.
-                            if (market.Selections.Count == 1 && market.Selections.First().AverageOdds.Count == 1)
+                            foreach (var marketMain in response.Markets)
                             {
-                                var betOdds = market.Selections.First().AverageOdds.First();
-                                selltedBetList.Add(new BetfairSettledBet
+                                #region Get Data for each market
+                                url = "https://myactivity.betfair.com/activity/exchange/bettingPandl/averageOdds";
+
+                                //Request Data
+                                ReqData = "{\"accountId\":null,\"startDate\":\"" + startDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T00:01\",\"endDate\":\"" + endDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59\",\"marketId\":\"" + marketMain.MarketId + "\",\"fromRecord\":0,\"pageSize\":50}";
+                                responce = await BetfairHelper.BetfairPostRequest(url, cookie, userAgent, ReqData);
+                                var market = JsonConvert.DeserializeObject<BetfairAverageOdds>(responce);
+                                #endregion
+
+                                // One selection with one bet gives one row carrying the market's P/L
+                                // and commission.
+                                if (market.Selections.Count == 1 && market.Selections.First().AverageOdds.Count == 1)
                                 {
-                                    betId = market.MarketId,
-                                    betRef = market.MarketName,
-                                    selectionName = market.Selections.First().SelectionName,
-                                    odds = betOdds.OddsAmount,
-                                    stake = betOdds.Stake.ToString(),
-                                    isLayBet = betOdds.BetType.ToLower() == "lay" ? "True" : "False",
-                                    date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                                    time = betOdds.PlacedDate.Split(' ')[1],
-                                    pl = marketMain.ProfitAndLoss.ToString(),
-                                    result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
-
-                                    eventData = market.EventDesc,
-                                    sport = sportMain.EventTypeName,
-                                    commission = marketMain.Commission.ToString(),
-
-                                });
-                            }
-                            else if (market.Selections.Count > 1 || market.Selections.First().AverageOdds.Count > 1)
-                            {
-                                // The date and time of the summary row come from the first bet of
-                                // the first selection.
-                                var betOdds = market.Selections.First().AverageOdds.First();
-                                selltedBetList.Add(new BetfairSettledBet
-                                {
-                                    betId = market.MarketId,
-                                    betRef = market.MarketName,
-                                    selectionName = "Trade",
-                                    odds = string.Empty,
-                                    stake = market.Selections.SelectMany(o => o.AverageOdds).Select(a => a.Stake).Sum().ToString(),
-                                    isLayBet = "False",
-                                    date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                                    time = betOdds.PlacedDate.Split(' ')[1],
-                                    pl = marketMain.ProfitAndLoss.ToString(),
-                                    result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
-
-                                    eventData = market.EventDesc,
-                                    sport = sportMain.EventTypeName,
-                                    commission = marketMain.Commission.ToString(),
-
-                                });
-
-                                market.Selections?.ForEach(selection => selection.AverageOdds.ForEach(bet =>
-                                {
-                                    // Detail rows carry no P/L and no commission, so the market
-                                    // totals are counted only once, on the summary row. Each row's
-                                    // result still follows that bet's own P/L sign.
+                                    var betOdds = market.Selections.First().AverageOdds.First();
                                     selltedBetList.Add(new BetfairSettledBet
                                     {
                                         betId = market.MarketId,
                                         betRef = market.MarketName,
-                                        selectionName = selection.SelectionName,
-                                        odds = bet.OddsAmount,
-                                        stake = bet.Stake.ToString(),
-                                        isLayBet = bet.BetType.ToLower() == "lay" ? "True" : "False",
-                                        date = DateTime.ParseExact(bet.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                                        time = bet.PlacedDate.Split(' ')[1],
-                                        result = bet.ProfitAndLoss > 0 ? "won" : bet.ProfitAndLoss < 0 ? "lost" : "refund",
+                                        selectionName = market.Selections.First().SelectionName,
+                                        odds = betOdds.OddsAmount,
+                                        stake = betOdds.Stake.ToString(CultureInfo.InvariantCulture),
+                                        isLayBet = betOdds.BetType.ToLower() == "lay" ? "True" : "False",
+                                        date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
+                                        time = betOdds.PlacedDate.Split(' ')[1],
+                                        pl = marketMain.ProfitAndLoss.ToString(CultureInfo.InvariantCulture),
+                                        result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
+
                                         eventData = market.EventDesc,
                                         sport = sportMain.EventTypeName,
-                                    });
-                                }));
+                                        commission = marketMain.Commission.ToString(CultureInfo.InvariantCulture),
 
+                                    });
+                                }
+                                else if (market.Selections.Count > 1 || market.Selections.First().AverageOdds.Count > 1)
+                                {
+                                    // The date and time of the summary row come from the first bet of
+                                    // the first selection.
+                                    var betOdds = market.Selections.First().AverageOdds.First();
+                                    selltedBetList.Add(new BetfairSettledBet
+                                    {
+                                        betId = market.MarketId,
+                                        betRef = market.MarketName,
+                                        selectionName = "Trade",
+                                        odds = string.Empty,
+                                        stake = market.Selections.SelectMany(o => o.AverageOdds).Select(a => a.Stake).Sum().ToString(CultureInfo.InvariantCulture),
+                                        isLayBet = "False",
+                                        date = DateTime.ParseExact(betOdds.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
+                                        time = betOdds.PlacedDate.Split(' ')[1],
+                                        pl = marketMain.ProfitAndLoss.ToString(CultureInfo.InvariantCulture),
+                                        result = marketMain.ProfitAndLoss > 0 ? "won" : marketMain.ProfitAndLoss < 0 ? "lost" : "refund",
+
+                                        eventData = market.EventDesc,
+                                        sport = sportMain.EventTypeName,
+                                        commission = marketMain.Commission.ToString(CultureInfo.InvariantCulture),
+
+                                    });
+
+                                    market.Selections?.ForEach(selection => selection.AverageOdds.ForEach(bet =>
+                                    {
+                                        // Detail rows carry no P/L and no commission, so the market
+                                        // totals are counted only once, on the summary row. Each row's
+                                        // result still follows that bet's own P/L sign.
+                                        selltedBetList.Add(new BetfairSettledBet
+                                        {
+                                            betId = market.MarketId,
+                                            betRef = market.MarketName,
+                                            selectionName = selection.SelectionName,
+                                            odds = bet.OddsAmount,
+                                            stake = bet.Stake.ToString(CultureInfo.InvariantCulture),
+                                            isLayBet = bet.BetType.ToLower() == "lay" ? "True" : "False",
+                                            date = DateTime.ParseExact(bet.PlacedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
+                                            time = bet.PlacedDate.Split(' ')[1],
+                                            result = bet.ProfitAndLoss > 0 ? "won" : bet.ProfitAndLoss < 0 ? "lost" : "refund",
+                                            eventData = market.EventDesc,
+                                            sport = sportMain.EventTypeName,
+                                        });
+                                    }));
+
+                                }
                             }
                         }
                     }
+                    fromRecord += pageCount;
                 }
+                while (pageCount > 0);
             }
             foreach(var bet in selltedBetList)
             {
@@ -781,9 +797,9 @@ namespace Quavodor.Common.Betfair
                     // Summary rows get the bet type Multi. For racing this overrides Win/Place.
                     bet.betRef = "Multi";
                 }
-                // Commas are stripped only from the selection name. Other fields containing commas
-                // would shift the CSV columns.
-                resultData += Environment.NewLine + bet.date+ "," + bet.time + ":00,Betfair,"+bet.sport+",,"+bet.selectionName.Replace(",","").Trim()+","+bet.betRef+","+bet.eventData+","+bet.stake+","+bet.odds+","+bet.result+","+bet.pl+",,"+bet.betId+",,FALSE,"+bet.isLayBet+","+bet.commission;
+                // Commas are stripped from the selection, market and event names, which would
+                // otherwise shift the CSV columns.
+                resultData += Environment.NewLine + bet.date+ "," + bet.time + ":00,Betfair,"+bet.sport+",,"+bet.selectionName.Replace(",","").Trim()+","+bet.betRef?.Replace(",", "")+","+bet.eventData?.Replace(",", "")+","+bet.stake+","+bet.odds+","+bet.result+","+bet.pl+",,"+bet.betId+",,FALSE,"+bet.isLayBet+","+bet.commission;
             }
             return resultData;
         }
@@ -803,7 +819,7 @@ namespace Quavodor.Common.Betfair
             {
                 foreach (Bet item in betfairResponseUnsettled.bets)
                 {
-                    string date = DateTime.ParseExact(item.placedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/");
+                    string date = DateTime.ParseExact(item.placedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
                     string time = item.placedDate.Split(' ')[1].ToString();
                     string isLayBet = ((item.side.ToLower() == "lay") ? "True" : "False");
                     // The sport is the fifth '/'-separated segment (index 4) of marketLink.
@@ -817,8 +833,8 @@ namespace Quavodor.Common.Betfair
                     }
                     // Open bets are written as Pending with a P/L of 0 and an empty commission.
                     // The time is written without ":00", and the bet id keeps only the part after
-                    // its last ':'.
-                    text += Environment.NewLine + date + "," + time + ",Betfair," + sport + ",," + item.selectionName + "," + item.marketName + "," + item.eventDescription + "," + item.stake + "," + item.odds + ",Pending,0,," + item.betId.Split(':').Last() + ",,FALSE," + isLayBet + ",";
+                    // its last ':'. Commas are stripped from the names, as for settled bets.
+                    text += Environment.NewLine + date + "," + time + ",Betfair," + sport + ",," + item.selectionName?.Replace(",", "") + "," + item.marketName?.Replace(",", "") + "," + item.eventDescription?.Replace(",", "") + "," + item.stake + "," + item.odds + ",Pending,0,," + item.betId.Split(':').Last() + ",,FALSE," + isLayBet + ",";
                 }
             }
             return text;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -63,7 +64,8 @@ namespace Quavodor.Common.Pinnacle
                 // being returned.
                 if (wex.Response != null)
                 {
-                    var text = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                    using (var reader = new StreamReader(wex.Response.GetResponseStream()))
+                        reader.ReadToEnd();
                 }
             }
             catch (Exception e)
@@ -113,6 +115,9 @@ namespace Quavodor.Common.Pinnacle
 
             var straightBets = new List<StraightBet>();
             var parlayBets = new List<ParlayBet>();
+            // The first record asked for in the current window: 0, or past it while the window
+            // has more bets than one reply holds.
+            int fromRecord = 0;
 
             while (startDate < endDate)
             {
@@ -123,11 +128,9 @@ namespace Quavodor.Common.Pinnacle
 
                 try
                 {
-                    // Both dates are cut to midnight UTC with "yyyy-MM-dd", so any time of day on
-                    // startDate or endDate is dropped from the query. The moreAvailable flag is
-                    // never read, so only the records returned by a single request per window are
-                    // collected.
-                    HttpWebRequest req = await Task.Run(() => WebRequest.Create("https://api.pinnacle.com/v3/bets?betlist=SETTLED&fromDate=" + startDate.ToString("yyyy-MM-dd") + "T00:00:00Z&toDate=" + tempEndDate.ToString("yyyy-MM-dd") + "T00:00:00Z") as HttpWebRequest);
+                    // Both dates are cut to local midnight and sent in UTC, so any time of day on
+                    // startDate or endDate is dropped and each window covers whole local days.
+                    HttpWebRequest req = await Task.Run(() => WebRequest.Create("https://api.pinnacle.com/v3/bets?betlist=SETTLED&fromDate=" + startDate.Date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "Z&toDate=" + tempEndDate.Date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "Z&fromRecord=" + fromRecord) as HttpWebRequest);
                     string svcCredentials = Convert.ToBase64String(ASCIIEncoding.UTF8.GetBytes(username + ":" + password));
 
                     string autho = "Basic " + svcCredentials;
@@ -156,25 +159,32 @@ namespace Quavodor.Common.Pinnacle
                     {
                         parlayBets.AddRange(settledBets.parlayBets);
                     }
+                    // When more bets are available, the same window is asked again from the
+                    // record after the last one received.
+                    fromRecord = settledBets.moreAvailable ? settledBets.toRecord + 1 : 0;
                 }
                 catch (Exception e)
                 {
+                    // A window that can't be read fails the whole load, so no bets go missing
+                    // unseen.
+                    throw;
                 }
-                // Every window waits 7 seconds, including one whose request failed. A long range
-                // therefore takes about 7 seconds per 30 days, for example about 91 seconds for a
-                // year (13 windows).
+                // Every request waits 7 seconds. A long range therefore takes about 7 seconds per
+                // 30 days, for example about 91 seconds for a year (13 windows), and more when a
+                // window needs several replies.
                 await Task.Delay(7000);
                 // The loop moves the startDate field itself, so once this method has run,
                 // startDate equals endDate. A second call on the same instance sends no requests
                 // and returns only the header row.
-                startDate = tempEndDate;
+                if (fromRecord == 0)
+                    startDate = tempEndDate;
             }
 
             try
             {
-                // Sport lookups and all straight-bet rows only happen when at least one straight
-                // bet exists. Parlays are still written afterwards, but with no leagues loaded.
-                if (straightBets != null && straightBets.Count > 0)
+                // Sport lookups and all straight-bet rows only happen when at least one bet of
+                // either kind exists, so parlay legs find their leagues too.
+                if (straightBets.Count > 0 || parlayBets.Count > 0)
                 {
                     if (parlayBets == null || parlayBets.Count == 0)
                     {
@@ -210,24 +220,23 @@ namespace Quavodor.Common.Pinnacle
                             var selection = string.Empty;
                             if (bet.betType == "SPREAD")
                             {
-                                selection = bet.teamName + " " + bet.handicap.ToString();
+                                selection = bet.teamName + " " + bet.handicap.ToString(CultureInfo.InvariantCulture);
                             }
                             else if (bet.betType == "TOTAL_POINTS")
                             {
-                                selection = bet.side + " " + bet.handicap.ToString();
+                                selection = bet.side + " " + bet.handicap.ToString(CultureInfo.InvariantCulture);
                             }
                             else
                             {
                                 selection = bet.teamName;
                             }
-                            // Fields are joined with commas but never quoted. A comma inside a
-                            // team, league or sport name will shift every later column in that
-                            // row. Dates and numbers use the current culture's formatting after
-                            // conversion to local time.
-                            resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy") + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss") + ",Pinnacle," + sport + "," + league + "," + selection + "," + bet.betType + "," + bet.team1 + " v " + bet.team2 + "," + bet.risk.ToString() + "," + bet.price.ToString() + "," + bet.betStatus;
+                            // Fields are joined with commas but never quoted, so commas are
+                            // stripped from the team, league and sport names. Dates and numbers use
+                            // the invariant culture's formatting after conversion to local time.
+                            resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Pinnacle," + sport?.Replace(",", "") + "," + league?.Replace(",", "") + "," + selection?.Replace(",", "") + "," + bet.betType + "," + bet.team1?.Replace(",", "") + " v " + bet.team2?.Replace(",", "") + "," + bet.risk.ToString(CultureInfo.InvariantCulture) + "," + bet.price.ToString(CultureInfo.InvariantCulture) + "," + bet.betStatus;
                             // The empty fields keep the column order of the header. The eventId
                             // goes into the Notes column.
-                            resultData += "," + straightWinLoss.ToString() + ",," + bet.betId.ToString() + ",," + bet.isLive.ToString() + ",,," + bet.eventId.ToString();
+                            resultData += "," + straightWinLoss.ToString(CultureInfo.InvariantCulture) + ",," + bet.betId.ToString() + ",," + bet.isLive.ToString() + ",,," + bet.eventId.ToString();
                         }
                         catch (Exception e)
                         {
@@ -241,14 +250,13 @@ namespace Quavodor.Common.Pinnacle
                     foreach (var bet in parlayBets)
                     {
                         // A parlay whose legs all share one sport is labelled with that sport's
-                        // name. Legs from two or more sports are labelled "Multiple". A parlay
-                        // with no legs throws here and aborts the rest of the output, because this
-                        // line is outside the per-leg try.
-                        var sport = bet.legs.Select(leg => leg.sportId).Distinct().Count() < 2 ? sports.sports.Where(s => s.id == bet.legs[0].sportId).FirstOrDefault().name : "Multiple";
+                        // name, or left empty when the sport is unknown. Legs from two or more
+                        // sports, or no legs at all, are labelled "Multiple".
+                        var sport = bet.legs.Select(leg => leg.sportId).Distinct().Count() == 1 ? sports.sports.Where(s => s.id == bet.legs[0].sportId).FirstOrDefault()?.name : "Multiple";
                         // This writes the parent parlay row. Its legs then follow as rows carrying
                         // the same betId, with empty Stake and P/L columns.
-                        resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy") + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss") + ",Pinnacle," + sport + ",,,Multi,," + bet.risk.ToString() + "," + bet.price.ToString() + "," + bet.betStatus;
-                        resultData += "," + bet.winLoss.ToString() + ",," + bet.betId.ToString() + ",,FALSE,,,";
+                        resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Pinnacle," + sport?.Replace(",", "") + ",,,Multi,," + bet.risk.ToString(CultureInfo.InvariantCulture) + "," + bet.price.ToString(CultureInfo.InvariantCulture) + "," + bet.betStatus;
+                        resultData += "," + bet.winLoss.ToString(CultureInfo.InvariantCulture) + ",," + bet.betId.ToString() + ",,FALSE,,,";
                         foreach (var leg in bet.legs)
                         {
                             try
@@ -267,17 +275,17 @@ namespace Quavodor.Common.Pinnacle
                                 {
                                     // The leg's handicap and side are untyped objects, so
                                     // null-safe calls leave a blank in place of a missing value.
-                                    selection = leg.teamName + " " + leg.handicap?.ToString();
+                                    selection = leg.teamName + " " + Convert.ToString(leg.handicap, CultureInfo.InvariantCulture);
                                 }
                                 else if (leg.legBetType == "TOTAL_POINTS")
                                 {
-                                    selection = leg.side?.ToString() + " " + leg.handicap?.ToString();
+                                    selection = leg.side?.ToString() + " " + Convert.ToString(leg.handicap, CultureInfo.InvariantCulture);
                                 }
                                 else
                                 {
                                     selection = leg.teamName;
                                 }
-                                resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy") + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss") + ",Pinnacle," + sport2 + "," + league + "," + selection + "," + leg.legBetType + "," + leg.team1 + " v " + leg.team2 + ",," + leg.price.ToString() + "," + leg.legBetStatus;
+                                resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Pinnacle," + sport2?.Replace(",", "") + "," + league?.Replace(",", "") + "," + selection?.Replace(",", "") + "," + leg.legBetType + "," + leg.team1?.Replace(",", "") + " v " + leg.team2?.Replace(",", "") + ",," + leg.price.ToString(CultureInfo.InvariantCulture) + "," + leg.legBetStatus;
                                 // Leg rows repeat the parent's betId so the spreadsheet can group
                                 // them. Live bet is always written as FALSE.
                                 resultData += ",,," + bet.betId.ToString() + ",,FALSE,,," + leg.eventId.ToString();

@@ -32,8 +32,8 @@ namespace Quavodor.Common.Quavodor
                 var responseData = string.Empty;
 
                 var postData = JsonConvert.SerializeObject(quavodorRequest);
-                // ASCII encoding turns non-ASCII characters in the CSV into '?' in the body.
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                // UTF-8, as the content type declares, so names with accents reach the server intact.
+                System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 var postBytes = encoding.GetBytes(postData);
                 request.ContentLength = postBytes.Length;
                 using (var outStream = await request.GetRequestStreamAsync())
@@ -55,7 +55,8 @@ namespace Quavodor.Common.Quavodor
                 // returns the server's error body.
                 if (ex.Response == null)
                     return ex.Message;
-                return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                using (StreamReader sr = new StreamReader(ex.Response.GetResponseStream()))
+                    return sr.ReadToEnd();
             }
             catch (Exception ex)
             {

@@ -10,6 +10,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -76,10 +77,11 @@ namespace Quavodor.Common.Sportmarket
                 headers.Add("Accept-Language:en-US,en;q=0.5");
                 headers.Add("Accept-Encoding: deflate");
                 headers.Add("Origin: https://pro.sportmarket.com");
+                getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
 
                 string postData = JsonConvert.SerializeObject(new { username = username, password = password, lang = "en" });
-                // ASCII encoding turns any non-ASCII character in the credentials into '?'.
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                // UTF-8, the encoding of JSON, so credentials with accents go out as typed.
+                System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 byte[] postBytes = encoding.GetBytes(postData);
                 // The length must be set before the request stream is opened and must equal the
                 // number of bytes written.
@@ -104,7 +106,8 @@ namespace Quavodor.Common.Sportmarket
             catch (WebException ex)
             {
                 if (ex.Response != null)
-                    new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader sr = new StreamReader(ex.Response.GetResponseStream()))
+                        sr.ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -129,6 +132,7 @@ namespace Quavodor.Common.Sportmarket
                 WebHeaderCollection headers = getRequest.Headers;
                 headers.Add("Accept-Language:en-US,en;q=0.5");
                 headers.Add("Accept-Encoding: deflate");
+                getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
 
                 string responseData = string.Empty;
                 using (HttpWebResponse response = (HttpWebResponse)(await getRequest.GetResponseAsync()))
@@ -143,7 +147,8 @@ namespace Quavodor.Common.Sportmarket
             catch (WebException ex)
             {
                 if (ex.Response != null)
-                    new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader sr = new StreamReader(ex.Response.GetResponseStream()))
+                        sr.ReadToEnd();
             }
             return string.Empty;
         }
@@ -159,7 +164,7 @@ namespace Quavodor.Common.Sportmarket
             {
                 // The dates are formatted only to the minute, so seconds are dropped here;
                 // LoadBets applies the exact bounds afterwards.
-                HttpWebRequest getRequest = await Task.Run(() => WebRequest.Create("https://pro.sportmarket.com/v1/orders/export/?&date_from=" + startDate.ToString("yyyy-MM-ddTHH:mm") + "&date_to=" + endDate.ToString("yyyy-MM-ddTHH:mm") + "&order_by=placement_time%20desc") as HttpWebRequest);
+                HttpWebRequest getRequest = await Task.Run(() => WebRequest.Create("https://pro.sportmarket.com/v1/orders/export/?&date_from=" + startDate.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture) + "&date_to=" + endDate.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture) + "&order_by=placement_time%20desc") as HttpWebRequest);
                 getRequest.UserAgent = userAgent;
                 getRequest.Accept = "text/csv";
                 getRequest.CookieContainer = cookiecontainer;
@@ -170,6 +175,7 @@ namespace Quavodor.Common.Sportmarket
                 headers.Add("Accept-Encoding: deflate");
                 headers.Add("session: " + guid);
                 headers.Add("authorization: " + guid);
+                getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
 
                 string responseData = string.Empty;
                 using (HttpWebResponse response = (HttpWebResponse)(await getRequest.GetResponseAsync()))
@@ -184,7 +190,8 @@ namespace Quavodor.Common.Sportmarket
             catch (WebException ex)
             {
                 if (ex.Response != null)
-                    new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader sr = new StreamReader(ex.Response.GetResponseStream()))
+                        sr.ReadToEnd();
             }
             return string.Empty;
         }
@@ -212,8 +219,9 @@ namespace Quavodor.Common.Sportmarket
                     // gives NaN.
                     var price = Math.Truncate(1000 * group.Sum(x => x.Bookie_stake * x.Price / totalStake)) / 1000;
                     // If the first fill's reconciled P/L is empty, the order counts as 0.
-                    // Otherwise every fill's value is parsed and summed.
-                    var profitLoss = string.IsNullOrEmpty(bet.Reconciled_pnl_bookie) ? 0 : group.Select(b => Convert.ToDouble(b.Reconciled_pnl_bookie)).Sum();
+                    // Otherwise every fill's value is parsed and summed, a fill not yet
+                    // reconciled counting as 0.
+                    var profitLoss = string.IsNullOrEmpty(bet.Reconciled_pnl_bookie) ? 0 : group.Select(b => string.IsNullOrEmpty(b.Reconciled_pnl_bookie) ? 0 : Convert.ToDouble(b.Reconciled_pnl_bookie, CultureInfo.InvariantCulture)).Sum();
                     // A P/L of zero is VOID when the first fill's status is settled or void, and
                     // PENDING otherwise. A non-zero P/L gives WON or LOSE by its sign.
                     var result = profitLoss == 0 ? (bet.Bet_status.ToLower() == "settled" || bet.Bet_status.ToLower() == "void" ?  "VOID" : "PENDING") : (profitLoss > 0 ? "WON" : "LOSE");
@@ -253,10 +261,10 @@ namespace Quavodor.Common.Sportmarket
                     // Columns must follow the header order. Date and time are written in UTC. The
                     // selection is the part of Bet_type before " (", " Moneyline" or the first
                     // comma, with "AGAINST " removed.
-                    resultData += Environment.NewLine + bet.Placed_at.ToUniversalTime().ToString("d/M/yyyy") + "," + bet.Placed_at.ToUniversalTime().ToString("HH:mm:ss") + ",Sportmarket," + GetSport(bet.Sport) + "," + bet.Competition + "," + bet.Bet_type.Split(new string[] { " (", " Moneyline" }, StringSplitOptions.None)[0].Split(',')[0].Replace("AGAINST ", "") + "," + betType.ToUpper() + "," + bet.Home_team + " vs " + bet.Away_team + "," + totalStake.ToString("0.00") + "," + price.ToString("0.000") + "," + result;
+                    resultData += Environment.NewLine + bet.Placed_at.ToUniversalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.Placed_at.ToUniversalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Sportmarket," + GetSport(bet.Sport) + "," + bet.Competition + "," + bet.Bet_type.Split(new string[] { " (", " Moneyline" }, StringSplitOptions.None)[0].Split(',')[0].Replace("AGAINST ", "") + "," + betType.ToUpper() + "," + bet.Home_team + " vs " + bet.Away_team + "," + totalStake.ToString("0.00", CultureInfo.InvariantCulture) + "," + price.ToString("0.000", CultureInfo.InvariantCulture) + "," + result;
                     // The empty fields fill Promo bet, Tipster and Lay bet. Live bet is True only
                     // when In_running is "Yes", and the handicap line goes into Notes.
-                    resultData += "," + profitLoss.ToString() + ",," + bet.Order_id.ToString() + ",," + (bet.In_running == "Yes").ToString() + ",," + bet.Commission_rate.ToString() + "," + line;
+                    resultData += "," + profitLoss.ToString(CultureInfo.InvariantCulture) + ",," + bet.Order_id.ToString() + ",," + (bet.In_running == "Yes").ToString() + ",," + bet.Commission_rate.ToString(CultureInfo.InvariantCulture) + "," + line;
                 }
             }
             catch (Exception ex)
@@ -267,8 +275,8 @@ namespace Quavodor.Common.Sportmarket
         }
 
         /// <summary>
-        /// Skips the first line of the export as its header. Lines are split on
-        /// Environment.NewLine, so the export's line endings must match the running platform.
+        /// Skips the first line of the export as its header. Lines are split on CRLF or LF,
+        /// whichever the export uses.
         /// </summary>
         public async Task<List<SportmarketBet>> LoadBets(string guid)
         {
@@ -276,7 +284,7 @@ namespace Quavodor.Common.Sportmarket
             var res = new List<SportmarketBet>();
             if (!string.IsNullOrEmpty(csv))
             {
-                var lines = csv.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                var lines = csv.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
                 for (int i = 1; i < lines.Length; i++)
                 {
                     // Splits on commas that lie outside double quotes, so a quoted field that
@@ -292,7 +300,7 @@ namespace Quavodor.Common.Sportmarket
                             var bet = new SportmarketBet
                             {
                                 Order_id = Convert.ToInt64(split[0]),
-                                Placed_at = DateTime.Parse(split[1]),
+                                Placed_at = DateTime.Parse(split[1], CultureInfo.InvariantCulture),
                                 Placed_by = split[2],
                                 Gambit_bet_id = split[3],
                                 Bookie_bet_id = split[4],
@@ -306,13 +314,13 @@ namespace Quavodor.Common.Sportmarket
                                 Bookie = split[12],
                                 Account = split[13],
                                 Bookie_currency = split[14],
-                                Bookie_stake = Convert.ToDouble(split[15]),
+                                Bookie_stake = Convert.ToDouble(split[15], CultureInfo.InvariantCulture),
                                 User_currency = split[16],
-                                User_stake = Convert.ToDouble(split[17]),
-                                Price = Convert.ToDouble(split[18]),
+                                User_stake = Convert.ToDouble(split[17], CultureInfo.InvariantCulture),
+                                Price = Convert.ToDouble(split[18], CultureInfo.InvariantCulture),
                                 Reconciled_pnl_bookie = split[19],
                                 Reconciled_pnl_user = split[20],
-                                Commission_rate = double.Parse(split[21], System.Globalization.NumberStyles.Any),
+                                Commission_rate = double.Parse(split[21], System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture),
                                 In_running = split[22],
                                 Selection = split[23],
                                 Market = split[24],

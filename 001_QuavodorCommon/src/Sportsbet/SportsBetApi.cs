@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -42,8 +43,8 @@ namespace Quavodor.Common.Sportsbet
         //Get First Account History
         public async Task<bool> GetSportbetFirstHistory()
         {
-            // Up to three attempts; any exception counts as one failed attempt and the loop gives
-            // up silently after the third, still returning true.
+            // Up to three attempts; any exception counts as one failed attempt, and the third
+            // failure is thrown to the caller.
             int j = 0;
 
             while (j < 3)
@@ -67,11 +68,12 @@ namespace Quavodor.Common.Sportsbet
                     // become the cursor, with the time formatted and its dashes and colons
                     // percent-encoded for the query string.
                     if (listData.transactionList.Count == 50)
-                        await GetSportbetHistory(listData.transactionList.LastOrDefault().transactionId.ToString(), ConvertTime.UnixTimeToDateTimeFromSportBet(listData.transactionList.LastOrDefault().time).ToString("yyyy-MM-dd+HH:mm:ss").Replace("-", "%2d").Replace(":", "%3a"));
+                        await GetSportbetHistory(listData.transactionList.LastOrDefault().transactionId.ToString(), ConvertTime.UnixTimeToDateTimeFromSportBet(listData.transactionList.LastOrDefault().time).ToString("yyyy-MM-dd+HH:mm:ss", CultureInfo.InvariantCulture).Replace("-", "%2d").Replace(":", "%3a"));
                 }
                 catch (Exception ex)
                 {
-                    ++j;
+                    if (++j == 3)
+                        throw;
                     continue;
                 }
                 break;
@@ -102,11 +104,12 @@ namespace Quavodor.Common.Sportsbet
                     List.AddRange(listData.transactionList);
                     await Task.Delay(2000);
                     if (listData.transactionList.Count == 50)
-                        await GetSportbetHistory(listData.transactionList.LastOrDefault().transactionId.ToString(), ConvertTime.UnixTimeToDateTimeFromSportBet(listData.transactionList.LastOrDefault().time).ToString("yyyy-MM-dd+HH:mm:ss").Replace("-", "%2d").Replace(":", "%3a"));
+                        await GetSportbetHistory(listData.transactionList.LastOrDefault().transactionId.ToString(), ConvertTime.UnixTimeToDateTimeFromSportBet(listData.transactionList.LastOrDefault().time).ToString("yyyy-MM-dd+HH:mm:ss", CultureInfo.InvariantCulture).Replace("-", "%2d").Replace(":", "%3a"));
                 }
                 catch (Exception ex)
                 {
-                    ++i;
+                    if (++i == 3)
+                        throw;
                     continue;
                 }
                 break;
@@ -190,7 +193,7 @@ namespace Quavodor.Common.Sportsbet
                     if (isCancelled)
                     {
                         result = "Cancelled";
-                        stake = data.amount;
+                        stake = data.amount * -1;
                         profit = 0;
                     }
                     else if (PendingList.Where(x => x.betId == data.betId).Count() > 0)
@@ -212,7 +215,7 @@ namespace Quavodor.Common.Sportsbet
                         result = "Won";
                         // A win row holds the total return, so stake is recovered from the odds:
                         // 50 returned at 2.5 gives stake 20 and profit 30.
-                        stake = data.amount / Convert.ToDouble(odds);
+                        stake = data.amount / Convert.ToDouble(odds, CultureInfo.InvariantCulture);
                         profit = data.amount - stake;
                     }
                     else if (data.amount < 0)
@@ -230,7 +233,7 @@ namespace Quavodor.Common.Sportsbet
                     // bet was placed; a bet with no stake row in range throws and is skipped by
                     // the catch.
                     data.time = tempList.First(x => x.betId == data.betId && x.type == "Bet Stake").time;
-                    sportBetCSV += Environment.NewLine + ConvertTime.UnixTimeToDateTimeFromSportBet(data.time).ToString("dd/MM/yyyy") + "," + ConvertTime.UnixTimeToDateTimeFromSportBet(data.time).ToString("HH:mm:ss") + ",Sportsbet,,," + selection + "," + classDetail.Trim() + "," + fixture + "," + Math.Round(stake, 2).ToString() + "," + odds + "," + result + "," + Math.Round(profit,2).ToString() + "," + promo + "," + data.betId.ToString() + ",,,,,";
+                    sportBetCSV += Environment.NewLine + ConvertTime.UnixTimeToDateTimeFromSportBet(data.time).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + "," + ConvertTime.UnixTimeToDateTimeFromSportBet(data.time).ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Sportsbet,,," + selection + "," + classDetail.Trim() + "," + fixture + "," + Math.Round(stake, 2).ToString(CultureInfo.InvariantCulture) + "," + odds + "," + result + "," + Math.Round(profit,2).ToString(CultureInfo.InvariantCulture) + "," + promo + "," + data.betId.ToString() + ",,,,,";
                 }
                 catch (Exception ex) { }
             }
@@ -263,7 +266,8 @@ namespace Quavodor.Common.Sportsbet
                 }
                 catch (Exception ex)
                 {
-                    ++i;
+                    if (++i == 3)
+                        throw;
                     continue;
                 }
                 break;

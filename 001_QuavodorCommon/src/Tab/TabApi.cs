@@ -11,6 +11,7 @@ namespace Quavodor.Common.Tab
     using HtmlAgilityPack;
     using Newtonsoft.Json;
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Net;
@@ -86,6 +87,7 @@ namespace Quavodor.Common.Tab
                 var headerCollection = getRequest.Headers;
                 headerCollection.Add("Accept-Language:en-US,en;q=0.5");
                 headerCollection.Add("Accept-Encoding: deflate");
+                getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
                 headerCollection.Add("Origin: https://www.tab.com.au");
                 guid = Guid.NewGuid().ToString().ToLower();
 
@@ -93,10 +95,10 @@ namespace Quavodor.Common.Tab
                 // sent as an empty string. The username is placed unquoted, so a value such as
                 // 12345678 goes out as a JSON number.
                 var text = "{\"password\":" + JsonConvert.ToString(password ?? string.Empty) + ",\"channel\":\"TABCOMAU\",\"tmxSession\":\"" + guid + "\",\"scopes\":[\"*\"],\"accountNumber\":" + username + "}";
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                Encoding encoding = Encoding.UTF8;
 
-                // ASCII encoding gives one byte per character, so the byte count set as
-                // ContentLength below matches what is written.
+                // UTF-8, as the content type declares, so a password with accents goes out as
+                // typed. ContentLength below is set from the byte count, not the character count.
                 byte[] bytes = encoding.GetBytes(text);
 
 
@@ -132,8 +134,11 @@ namespace Quavodor.Common.Tab
             }
             catch (WebException webEx)
             {
-                // The error body is read and dropped, and the method goes on to return false.
-                new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+                // The error body, when there is one, is read and dropped, and the method goes on
+                // to return false.
+                if (webEx.Response != null)
+                    using (var reader = new StreamReader(webEx.Response.GetResponseStream()))
+                        reader.ReadToEnd();
             }
             return false;
         }
@@ -149,7 +154,7 @@ namespace Quavodor.Common.Tab
             // The first page covers startDate to endDate by calendar day in yyyy-MM-dd form, so
             // the times of day on the two DateTimes are ignored here. Later pages use the absolute
             // next link from each response.
-            var nextPage = "https://webapi.tab.com.au/v1/account-service/tab/accounts/" + tabResponse.accountNumber + "/transactional-records?fromDate=" + startDate.ToString("yyyy-MM-dd") + "&toDate=" + endDate.ToString("yyyy-MM-dd");
+            var nextPage = "https://webapi.tab.com.au/v1/account-service/tab/accounts/" + tabResponse.accountNumber + "/transactional-records?fromDate=" + startDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&toDate=" + endDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // Nineteen columns. Every data row fills them as: date and time, fixed bookmaker,
             // sport, league, selection, bet type, fixture, stake, odds, result, P/L, promo flag.
             // betTail then adds the bet id, an empty tipster, the live and lay flags, an empty
@@ -171,6 +176,7 @@ namespace Quavodor.Common.Tab
                     var headerCollection = getRequest.Headers;
                     headerCollection.Add("Accept-Language:en-US,en;q=0.5");
                     headerCollection.Add("Accept-Encoding: deflate");
+                    getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
                     headerCollection.Add("Origin: https://www.tab.com.au");
                     // The auth token from Login goes in this header. Without a prior successful
                     // Login the request lacks a usable token.
@@ -206,7 +212,7 @@ namespace Quavodor.Common.Tab
                                     // Converted to UTC, then written as two columns:
                                     // day/month/year without leading zeros, and 24-hour time with
                                     // seconds.
-                                    var time = bet.transactionTime.ToUniversalTime().ToString("d/M/yyyy") + "," + bet.transactionTime.ToUniversalTime().ToString("HH:mm:ss");
+                                    var time = bet.transactionTime.ToUniversalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.transactionTime.ToUniversalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture);
                                     // Gives ",TSN<tsn>,," then two True/False flags and ",,". So
                                     // the bet id fills Betid, Tipster stays empty, InPlay and Lay
                                     // in the event name fill Live bet and Lay bet, Commision %
@@ -221,7 +227,7 @@ namespace Quavodor.Common.Tab
                                             // Adds up every stake line after removing dollar
                                             // signs. For example "$5.00" win plus "$5.00" place
                                             // gives a stake of 10.
-                                            var stake = bet.details.betAmountDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""))).Sum();
+                                            var stake = bet.details.betAmountDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum();
                                             var paid = 0d;
 
                                             if (!bet.transactionType.Equals("TOTE"))
@@ -229,7 +235,7 @@ namespace Quavodor.Common.Tab
                                                 // Averages the prices by halving their sum. Win 4.00
                                                 // and place 1.60 give 2.80. Tote bets keep 0 because
                                                 // no fixed price is known.
-                                                paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value)).Sum() / 2;
+                                                paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value, CultureInfo.InvariantCulture)).Sum() / 2;
                                             }
                                             if (paid < 0) paid = 0;
 
@@ -308,7 +314,7 @@ namespace Quavodor.Common.Tab
                                                 {
                                                     try
                                                     {
-                                                        pl = bet.details.betReturnDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""))).Sum() - stake;
+                                                        pl = bet.details.betReturnDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum() - stake;
                                                     }
                                                     catch
                                                     {
@@ -326,7 +332,7 @@ namespace Quavodor.Common.Tab
                                                 // The bet type goes in the Bet type column as it
                                                 // stands, for example "Win and Place". The odds
                                                 // column holds the averaged price from above.
-                                                betsCSV += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + type + "," + fixture + "," + stake.ToString("0.00") + "," + paid.ToString("0.00") + "," + bet.details.result + "," + pl.ToString("0.00") + "," + bet.details.isBonusBet + betTail;
+                                                betsCSV += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + type + "," + fixture + "," + stake.ToString("0.00", CultureInfo.InvariantCulture) + "," + paid.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.result + "," + pl.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.isBonusBet + betTail;
                                             }
                                         }
                                         else if (bet.details.type.Contains("Multi"))
@@ -336,7 +342,7 @@ namespace Quavodor.Common.Tab
                                             // The multi's stake is the sum of its stake lines with
                                             // dollar signs removed. Each leg row below leaves the
                                             // stake column empty.
-                                            var _stake = bet.details.betAmountDetails.details.Select(stake => Convert.ToDouble(stake.value.Replace("$", ""))).Sum();
+                                            var _stake = bet.details.betAmountDetails.details.Select(stake => Convert.ToDouble(stake.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum();
                                             foreach (var leg in bet.details.legs)
                                             {
                                                 var legPaid = 0d;
@@ -346,7 +352,7 @@ namespace Quavodor.Common.Tab
                                                     // first colon in its event name. "… : 1.85" gives
                                                     // 1.85. A missing colon or a non-numeric value
                                                     // leaves 0.
-                                                    legPaid = Convert.ToDouble(leg.eventName.Split(':')[1]);
+                                                    legPaid = Convert.ToDouble(leg.eventName.Split(':')[1], CultureInfo.InvariantCulture);
                                                 }
                                                 catch
                                                 {
@@ -375,9 +381,8 @@ namespace Quavodor.Common.Tab
                                                     }
                                                     catch
                                                     {
-                                                        // The fallback uses the whole multi's event name,
-                                                        // not the leg's, and cuts it at the first " R".
-                                                        fixture = bet.details.eventName.Split(new string[] { " R" }, StringSplitOptions.None)[0];
+                                                        // The fallback cuts the leg's text at the first " R".
+                                                        fixture = homeTeam.Split(new string[] { " R" }, StringSplitOptions.None)[0];
                                                     }
 
                                                     market = "Win";
@@ -409,15 +414,15 @@ namespace Quavodor.Common.Tab
                                                     if (!string.IsNullOrEmpty(league) && !char.IsDigit(league.Last()))
                                                     {
                                                         league = string.Empty;
-                                                        fixture = bet.details.eventName;
+                                                        fixture = homeTeam;
                                                     }
 
                                                     try
                                                     {
-                                                        // League is kept only if it parses as a whole Int32.
-                                                        // A token such as "R7" fails the parse and leaves
-                                                        // the column empty.
-                                                        Convert.ToInt32(league);
+                                                        // League is kept only if the race number after its
+                                                        // R, such as 7 in "R7", parses as a whole Int32.
+                                                        // Anything else leaves the column empty.
+                                                        Convert.ToInt32(league.Substring(1));
                                                     }
                                                     catch
                                                     {
@@ -583,7 +588,7 @@ namespace Quavodor.Common.Tab
                                                 // A leg row leaves stake and P/L empty, puts the leg
                                                 // price in the odds column, and repeats the multi's
                                                 // result, promo flag and bet tail.
-                                                legLines += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + market + "," + fixture + ",," + legPaid.ToString("0.00") + "," + bet.details.result + ",," + bet.details.isBonusBet + betTail;
+                                                legLines += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + market + "," + fixture + ",," + legPaid.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.result + ",," + bet.details.isBonusBet + betTail;
                                             }
                                             var pl = 0d;
                                             var paid = 0d;
@@ -593,11 +598,11 @@ namespace Quavodor.Common.Tab
                                                 // details are missing or unparseable, the catch
                                                 // multiplies the legs' odds starting from 1, so 1.85
                                                 // and 2.10 give 3.885. An empty price list gives 0.
-                                                paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value)).FirstOrDefault();
+                                                paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value, CultureInfo.InvariantCulture)).FirstOrDefault();
                                             }
                                             catch
                                             {
-                                                paid = bet.details.legs.Select(leg => Convert.ToDouble(leg.odds)).Aggregate(1d, (x, y) => x * y);
+                                                paid = bet.details.legs.Select(leg => Convert.ToDouble(leg.odds, CultureInfo.InvariantCulture)).Aggregate(1d, (x, y) => x * y);
                                             }
                                             if (paid < 0) paid = 0;
 
@@ -613,7 +618,7 @@ namespace Quavodor.Common.Tab
                                                 {
                                                     // Returns minus stake. A $10 multi returning $38.85
                                                     // gives 28.85.
-                                                    pl = bet.details.betReturnDetails.details.Select(stake => Convert.ToDouble(stake.value.Replace("$", ""))).Sum() - _stake;
+                                                    pl = bet.details.betReturnDetails.details.Select(stake => Convert.ToDouble(stake.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum() - _stake;
                                                 }
                                                 else
                                                 {
@@ -629,7 +634,7 @@ namespace Quavodor.Common.Tab
                                             // The multi row comes first with empty league,
                                             // selection and fixture, and its own leg rows follow
                                             // directly below it.
-                                            betsCSV += Environment.NewLine + time + ",TAB," + description + ",,,Multi,," + _stake.ToString("0.00") + "," + paid.ToString("0.00") + "," + bet.details.result + "," + pl.ToString("0.00") + "," + bet.details.isBonusBet + betTail;
+                                            betsCSV += Environment.NewLine + time + ",TAB," + description + ",,,Multi,," + _stake.ToString("0.00", CultureInfo.InvariantCulture) + "," + paid.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.result + "," + pl.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.isBonusBet + betTail;
                                             betsCSV += legLines;
                                         }
                                     }
@@ -638,12 +643,12 @@ namespace Quavodor.Common.Tab
                                         // A single's stake is the sum of its stake lines with
                                         // dollar signs removed, and its odds are the first listed
                                         // price.
-                                        var stake = bet.details.betAmountDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""))).Sum();
+                                        var stake = bet.details.betAmountDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum();
                                         var paid = 0d;
 
                                         if (!bet.transactionType.Equals("TOTE"))
                                         {
-                                            paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value)).FirstOrDefault();
+                                            paid = bet.details.betPriceDetails.details.Select(price => Convert.ToDouble(price.value, CultureInfo.InvariantCulture)).FirstOrDefault();
                                         }
                                         if (paid < 0) paid = 0;
 
@@ -880,7 +885,7 @@ namespace Quavodor.Common.Tab
                                             }
                                             else if (bet.details.result == "won")
                                             {
-                                                pl = bet.details.betReturnDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""))).Sum() - stake;
+                                                pl = bet.details.betReturnDetails.details.Select(amount => Convert.ToDouble(amount.value.Replace("$", ""), CultureInfo.InvariantCulture)).Sum() - stake;
                                             }
                                             else
                                             {
@@ -892,7 +897,7 @@ namespace Quavodor.Common.Tab
 
                                             // The notes text is appended straight after the bet
                                             // tail's empty Notes slot, so it fills that column.
-                                            betsCSV += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + market + "," + fixture + "," + stake.ToString("0.00") + "," + paid.ToString("0.00") + "," + bet.details.result + "," + pl.ToString("0.00") + "," + bet.details.isBonusBet + betTail + moreInformaiton;
+                                            betsCSV += Environment.NewLine + time + ",TAB," + sport + "," + league + "," + selection + "," + market + "," + fixture + "," + stake.ToString("0.00", CultureInfo.InvariantCulture) + "," + paid.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.result + "," + pl.ToString("0.00", CultureInfo.InvariantCulture) + "," + bet.details.isBonusBet + betTail + moreInformaiton;
                                         }
                                     }
                                 }
