@@ -141,7 +141,7 @@ namespace Quavodor.Common.Bet365
         /// <summary>
         /// Builds CSV text in the import column order of the header below. There is one row per
         /// single bet. A multi gets one summary row followed by one row per leg. A history request
-        /// that failed on every try throws its WebException; if anything else throws, the rows
+        /// that failed on every try throws a WebException; if anything else throws, the rows
         /// built so far are still returned.
         /// </summary>
         public async Task<string> LoadBets()

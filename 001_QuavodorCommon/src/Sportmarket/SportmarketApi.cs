@@ -4,8 +4,8 @@
  * container that every later request reuses, and returns the token that GetAllSettledBets passes
  * on. GetAllSettledBets calls LoadBets, which fetches the CSV export for the constructor's date
  * range, parses each line into a SportmarketBet and keeps only bets placed inside the range. The
- * bets are then grouped by order and written out as one row each. Failures are caught and come
- * back as null, an empty string or a partial result.
+ * bets are then grouped by order and written out as one row each. A failed login comes back as
+ * null and a failed export request is thrown; other failures give a partial result.
  */
 using Newtonsoft.Json;
 using System;
@@ -154,9 +154,8 @@ namespace Quavodor.Common.Sportmarket
         }
 
         /// <summary>
-        /// Returns the raw CSV export for the constructor's range, or an empty string on a
-        /// WebException. The Login token is sent as both the session header and the authorization
-        /// header.
+        /// Returns the raw CSV export for the constructor's range; a WebException is thrown to the
+        /// caller. The Login token is sent as both the session header and the authorization header.
         /// </summary>
         public async Task<string> GetAllSettledBetsCsv(string guid)
         {
@@ -192,13 +191,14 @@ namespace Quavodor.Common.Sportmarket
                 if (ex.Response != null)
                     using (StreamReader sr = new StreamReader(ex.Response.GetResponseStream()))
                         sr.ReadToEnd();
+                throw;
             }
-            return string.Empty;
         }
 
         /// <summary>
-        /// Builds the tracker CSV as a fixed header plus one row per order id. Any exception stops
-        /// the loop and returns the header and the rows built so far.
+        /// Builds the tracker CSV as a fixed header plus one row per order id. A failed export
+        /// request throws its WebException; any other exception stops the loop and returns the
+        /// header and the rows built so far.
         /// </summary>
         public async Task<string> GetAllSettledBets(string guid)
         {
@@ -267,7 +267,7 @@ namespace Quavodor.Common.Sportmarket
                     resultData += "," + profitLoss.ToString(CultureInfo.InvariantCulture) + ",," + bet.Order_id.ToString() + ",," + (bet.In_running == "Yes").ToString() + ",," + bet.Commission_rate.ToString(CultureInfo.InvariantCulture) + "," + line;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is WebException))
             {
 
             }

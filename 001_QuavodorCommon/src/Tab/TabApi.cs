@@ -4,7 +4,7 @@
  * the response cookies in a static container. GetAllSettledBets must run after Login succeeds: it
  * reads those values and follows the API's next links page by page. It turns each transaction into
  * one CSV row, or one row per multi plus one row per leg. It stops at the first transaction older
- * than startDate, at the last page, or at any request or page-level failure.
+ * than startDate, at the last page, or at any page-level failure; a failed request is thrown.
  */
 namespace Quavodor.Common.Tab
 {
@@ -145,9 +145,9 @@ namespace Quavodor.Common.Tab
 
         /// <summary>
         /// Pages through the settled-bet records and returns the CSV header followed by one row per
-        /// bet. Each multi also gets one row per leg right after its own row. Any failure while
-        /// fetching or reading a page ends paging, and the CSV built so far is returned. A failure
-        /// inside one transaction only skips that transaction.
+        /// bet. Each multi also gets one row per leg right after its own row. A failed request
+        /// throws its WebException; any failure while reading a page ends paging, and the CSV built
+        /// so far is returned. A failure inside one transaction only skips that transaction.
         /// </summary>
         public async Task<string> GetAllSettledBets()
         {
@@ -929,10 +929,10 @@ namespace Quavodor.Common.Tab
                     // The next link is used as-is as the following request address.
                     nextPage = _bets._links.next;
                 }
-                catch (Exception)
+                catch (Exception e) when (!(e is WebException))
                 {
-                    // A failed request or an unreadable page ends paging. Rows already added stay
-                    // in the result.
+                    // An unreadable page ends paging. Rows already added stay in the result. A
+                    // failed request is thrown to the caller, so a partial export is not uploaded.
                     isDone = true;
                 }
             }
