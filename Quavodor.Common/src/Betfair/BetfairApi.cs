@@ -59,11 +59,11 @@ namespace Quavodor.Common.Betfair
                 httpWebRequest.Headers.Add("Accept-Encoding", "gzip, deflate, br");
                 httpWebRequest.Headers.Add("Accept-Language", "en-US,en;q=0.9");
                 httpWebRequest.Headers.Add("Accept-Language:en-US,en;q=0.5");
-                string empty = string.Empty;
+                string pageSource = string.Empty;
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     cookie.Add(httpWebResponse.Cookies);
-                    empty = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                    pageSource = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
                 }
                 httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.betfair.com/sport/");
                 httpWebRequest.CookieContainer = new CookieContainer();
@@ -71,22 +71,22 @@ namespace Quavodor.Common.Betfair
                 httpWebRequest.UserAgent = userAgent;
                 httpWebRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
                 httpWebRequest.Headers.Add("Accept-Language:en-US,en;q=0.5");
-                empty = string.Empty;
+                pageSource = string.Empty;
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     cookie.Add(httpWebResponse.Cookies);
-                    empty = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                    pageSource = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
                 }
                 HtmlDocument htmlDocument = new HtmlDocument();
-                htmlDocument.LoadHtml(empty);
-                foreach (HtmlNode item in (from d in htmlDocument.DocumentNode.Descendants("head").ToList()[0].Descendants("script")
+                htmlDocument.LoadHtml(pageSource);
+                foreach (HtmlNode script in (from d in htmlDocument.DocumentNode.Descendants("head").ToList()[0].Descendants("script")
                                            where d.InnerHtml.Contains("window.__SMX_ENVIRONMENT")
                                            select d).ToList())
                 {
-                    if (item.InnerText.StartsWith("window.__SMX_ENVIRONMENT"))
+                    if (script.InnerText.StartsWith("window.__SMX_ENVIRONMENT"))
                     {
-                        string[] array = item.InnerText.Split(new string[1] { "window.__SMX_ENVIRONMENT =" }, StringSplitOptions.None);
-                        string text = array[1].Substring(0, array[1].IndexOf("};") + 1);
+                        string[] parts = script.InnerText.Split(new string[1] { "window.__SMX_ENVIRONMENT =" }, StringSplitOptions.None);
+                        string environment = parts[1].Substring(0, parts[1].IndexOf("};") + 1);
                         break;
                     }
                 }
@@ -278,17 +278,12 @@ namespace Quavodor.Common.Betfair
         {
             // Header of 19 columns. Every row built by the two loaders starts with a newline, so
             // simple concatenation gives the header followed by one row per bet.
-            string text = "Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes";
-            string a = text;
-            string text2 = a;
+            string resultData = "Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes";
             // Settled rows come before open ones. Both loaders use the same cookies, so Login (and
             // VerifyToken when it is needed) must have succeeded first.
-            string b = await LoadSettledBet();
-            text = text2 + b;
-            string a2 = text;
-            string b2 = await LoadUnsettledBet();
-            text = a2 + b2;
-            return text;
+            resultData += await LoadSettledBet();
+            resultData += await LoadUnsettledBet();
+            return resultData;
         }
 
         public async Task<string> LoadSettledBet_Old()
@@ -296,32 +291,32 @@ namespace Quavodor.Common.Betfair
             string uri = "https://uk.site.sports.betfair.com/reporting/bettingpandl/BettingPandLForSport.do?timeperiod=3months&startDateString=" + startDate.ToString("yyyy-MM-dd") + "+00%3A00&endDateString=" + endDate.ToString("yyyy-MM-dd") + "+23%3A59";
             string pageSource = await BetfairHelper.BetfairGetRequest(uri, cookie, userAgent);
             HtmlDocument document = new HtmlDocument();
-            HtmlDocument document2 = new HtmlDocument();
-            HtmlDocument document3 = new HtmlDocument();
+            HtmlDocument partDocument = new HtmlDocument();
+            HtmlDocument commissionDocument = new HtmlDocument();
             document.LoadHtml(pageSource);
             // An eventLink anchor holds "name: ..." text. The sport name is the part before ':'.
-            HtmlNodeCollection htmlNodeCollection = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventLink')]");
+            HtmlNodeCollection sportLinks = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventLink')]");
             List<CSports> sportList = new List<CSports>();
             // Entry 0 is a placeholder. Below it takes the eventNonLink entry, which is the sport
             // the page is currently showing.
             sportList.Add(new CSports());
-            if (htmlNodeCollection != null)
+            if (sportLinks != null)
             {
-                foreach (HtmlNode item in htmlNodeCollection)
+                foreach (HtmlNode link in sportLinks)
                 {
                     sportList.Add(new CSports()
                     {
-                        Name = (!string.IsNullOrEmpty(item.InnerText) ? item.InnerText.Trim().Split(new char[] { ':' })[0] : ""),
-                        Link = item.Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
+                        Name = (!string.IsNullOrEmpty(link.InnerText) ? link.InnerText.Trim().Split(new char[] { ':' })[0] : ""),
+                        Link = link.Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
                             .FirstOrDefault()
                     });
                 }
             }
-            HtmlNodeCollection htmlNodeCollection2 = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventNonLink')]");
-            if (htmlNodeCollection2 != null)
+            HtmlNodeCollection currentSportLinks = document.DocumentNode?.SelectSingleNode("//td[contains(@id,'eventLinks')]")?.SelectNodes("//a[contains(@class,'eventNonLink')]");
+            if (currentSportLinks != null)
             {
-                sportList.FirstOrDefault().Name = (!string.IsNullOrEmpty(htmlNodeCollection2[0].InnerText) ? htmlNodeCollection2[0].InnerText.Trim().Split(new char[] { ':' })[0] : "");
-                sportList.FirstOrDefault().Link = htmlNodeCollection2[0].Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
+                sportList.FirstOrDefault().Name = (!string.IsNullOrEmpty(currentSportLinks[0].InnerText) ? currentSportLinks[0].InnerText.Trim().Split(new char[] { ':' })[0] : "");
+                sportList.FirstOrDefault().Link = currentSportLinks[0].Attributes.Where((HtmlAttribute x) => x.Name == "href").Select((HtmlAttribute x) => x.Value)
                     .FirstOrDefault();
                 foreach (CSports sport in sportList)
                 {
@@ -331,41 +326,41 @@ namespace Quavodor.Common.Betfair
                         uri = "https://uk.site.sports.betfair.com" + sport.Link + $"&thisPageNum={pageNo}";
                         pageSource = await BetfairHelper.BetfairGetRequest(uri, cookie, userAgent);
                         document.LoadHtml(pageSource);
-                        document2.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").OuterHtml);
-                        string innerHtml = document2.DocumentNode.SelectNodes("//table")[2].InnerHtml;
-                        document2.LoadHtml(innerHtml);
-                        HtmlNodeCollection htmlNodeCollection3 = document2.DocumentNode.SelectNodes("//td[contains(@class,'GlobalTableCell')]");
-                        if (htmlNodeCollection3 != null)
+                        partDocument.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").OuterHtml);
+                        string innerHtml = partDocument.DocumentNode.SelectNodes("//table")[2].InnerHtml;
+                        partDocument.LoadHtml(innerHtml);
+                        HtmlNodeCollection marketCells = partDocument.DocumentNode.SelectNodes("//td[contains(@class,'GlobalTableCell')]");
+                        if (marketCells != null)
                         {
-                            List<CSettaledData> list = new List<CSettaledData>();
+                            List<CSettaledData> markets = new List<CSettaledData>();
                             // The cells come in groups of 4. The first cell of each group holds
                             // the detail link and "event/x: betType" text.
-                            for (int i = 1; i <= htmlNodeCollection3.Count; i += 4)
+                            for (int i = 1; i <= marketCells.Count; i += 4)
                             {
                                 string detailLink = string.Empty;
                                 string betType = string.Empty;
                                 string eventData = string.Empty;
-                                detailLink = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a")?.FirstOrDefault()?.Attributes?.Where((HtmlAttribute x) => x.Name == "href")?.FirstOrDefault()
+                                detailLink = marketCells[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a")?.FirstOrDefault()?.Attributes?.Where((HtmlAttribute x) => x.Name == "href")?.FirstOrDefault()
                                     ?.Value;
-                                betType = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
+                                betType = marketCells[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
                                     .InnerText.Split(new char[] { ':' })[1]
                                     .Trim();
                                 // The event is the part after '/' in the text before ':'.
-                                eventData = htmlNodeCollection3[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
+                                eventData = marketCells[i - 1].ChildNodes.Where((HtmlNode x) => x.Name == "a").FirstOrDefault()
                                     .InnerText.Split(new char[] { ':' })[0]
                                     .Trim()
                                     .Split(new char[] { '/' })[1];
-                                list.Add(new CSettaledData
+                                markets.Add(new CSettaledData
                                 {
                                     BetType = betType,
                                     DetailLink = detailLink,
                                     EventData = eventData
                                 });
                             }
-                            if (list.Count > 0)
+                            if (markets.Count > 0)
                             {
                                 sportList.Where((CSports x) => x.Name == sport.Name).FirstOrDefault().dataList
-                                    .AddRange(list);
+                                    .AddRange(markets);
                                 continue;
                             }
                         }
@@ -374,82 +369,82 @@ namespace Quavodor.Common.Betfair
                 }
             }
             List<BetfairSettledBet> bfData = new List<BetfairSettledBet>();
-            foreach (CSports item2 in sportList)
+            foreach (CSports sportEntry in sportList)
             {
-                foreach (CSettaledData item3 in item2.dataList)
+                foreach (CSettaledData market in sportEntry.dataList)
                 {
-                    if (string.IsNullOrEmpty(item3.DetailLink))
+                    if (string.IsNullOrEmpty(market.DetailLink))
                     {
                         continue;
                     }
-                    pageSource = await BetfairHelper.BetfairGetRequest("https://uk.site.sports.betfair.com" + item3.DetailLink, cookie, userAgent);
+                    pageSource = await BetfairHelper.BetfairGetRequest("https://uk.site.sports.betfair.com" + market.DetailLink, cookie, userAgent);
                     document.LoadHtml(pageSource);
-                    HtmlNodeCollection htmlNodeCollection4 = document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").SelectNodes("//td[contains(@class,'GlobalTableCell')]");
-                    document2.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").InnerHtml);
+                    HtmlNodeCollection betCells = document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").SelectNodes("//td[contains(@class,'GlobalTableCell')]");
+                    partDocument.LoadHtml(document.DocumentNode.SelectSingleNode("//table[contains(@id,'PLBody')]").InnerHtml);
                     // The commission is the second cell of the row whose label contains
                     // "Commission".
-                    document3.LoadHtml(document2.DocumentNode.SelectNodes("//td[contains(@class,'GlobalBackground')]").Where((HtmlNode x) => x.InnerText.Contains("Commission")).FirstOrDefault()
+                    commissionDocument.LoadHtml(partDocument.DocumentNode.SelectNodes("//td[contains(@class,'GlobalBackground')]").Where((HtmlNode x) => x.InnerText.Contains("Commission")).FirstOrDefault()
                         .ParentNode.InnerHtml);
-                    HtmlNodeCollection htmlNodeCollection5 = document3.DocumentNode.SelectNodes("//td");
-                    document2.LoadHtml(htmlNodeCollection4[0].OuterHtml.ToString());
+                    HtmlNodeCollection commissionCells = commissionDocument.DocumentNode.SelectNodes("//td");
+                    partDocument.LoadHtml(betCells[0].OuterHtml);
                     string selectionName = string.Empty;
-                    string text = string.Empty;
+                    string commission = string.Empty;
                     string betId = string.Empty;
-                    text = htmlNodeCollection5[1].InnerText;
-                    if (htmlNodeCollection4[0].OuterHtml.Contains("href"))
+                    commission = commissionCells[1].InnerText;
+                    if (betCells[0].OuterHtml.Contains("href"))
                     {
-                        selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
-                        betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                        selectionName = partDocument.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                        betId = partDocument.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
                             ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
                             .Split(new char[] { '&' })[0];
                     }
                     else
                     {
-                        selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                        selectionName = partDocument.DocumentNode.SelectSingleNode("//td").InnerText;
                     }
-                    int num = 0;
+                    int nextBetStart = 0;
                     if (!string.IsNullOrEmpty(selectionName))
                     {
-                        string text2 = htmlNodeCollection4[1].InnerText;
-                        double result = 0.0;
-                        bool num2 = double.TryParse(text2, out result);
+                        string secondCell = betCells[1].InnerText;
+                        double secondCellValue = 0.0;
+                        bool isNumeric = double.TryParse(secondCell, out secondCellValue);
                         string odds = string.Empty;
-                        string text3 = string.Empty;
-                        string text4 = string.Empty;
-                        int num3 = 0;
+                        string placedDate = string.Empty;
+                        string placedTime = string.Empty;
+                        int betStart = 0;
                         // When the second cell is not numeric, an extra cell precedes the odds, so
                         // every following index moves by one.
-                        if (!num2)
+                        if (!isNumeric)
                         {
-                            num3++;
+                            betStart++;
                         }
-                        // Each bet takes 6 cells, so num points at the first cell of the next bet.
-                        // With one extra cell, that is 7.
-                        num = num3 + 6;
-                        odds = htmlNodeCollection4[num3 + 1].InnerText;
-                        string stake = htmlNodeCollection4[num3 + 2].InnerText;
-                        string isLayBet = ((htmlNodeCollection4[num3 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
-                        if (htmlNodeCollection4[num3 + 4].InnerText.Trim().Contains(" "))
+                        // Each bet takes 6 cells, so nextBetStart points at the first cell of the next
+                        // bet. With one extra cell, that is 7.
+                        nextBetStart = betStart + 6;
+                        odds = betCells[betStart + 1].InnerText;
+                        string stake = betCells[betStart + 2].InnerText;
+                        string isLayBet = ((betCells[betStart + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                        if (betCells[betStart + 4].InnerText.Trim().Contains(" "))
                         {
-                            text3 = htmlNodeCollection4[num3 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
-                            text4 = htmlNodeCollection4[num3 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                            placedDate = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                            placedTime = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
                         }
                         // A bet with no date/time cell inherits the previous row's date and time,
                         // and gets its id plus "_1". This needs at least one earlier row.
-                        if (string.IsNullOrEmpty(text3))
+                        if (string.IsNullOrEmpty(placedDate))
                         {
-                            text3 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
-                            text4 = bfData.Last().time;
+                            placedDate = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                            placedTime = bfData.Last().time;
                             betId = bfData.Last().betId + "_1";
                         }
-                        double result2 = 0.0;
-                        double.TryParse(text, out result2);
-                        double result3 = 0.0;
+                        double commissionValue = 0.0;
+                        double.TryParse(commission, out commissionValue);
+                        double profitLoss = 0.0;
                         try
                         {
                             // The P/L is the last cell minus commission. For example, 12.5 minus
                             // 0.6 gives 11.9. If the cell cannot be parsed, the P/L stays 0.
-                            result3 = Convert.ToDouble(htmlNodeCollection4[num3 + 5].InnerText) - result2;
+                            profitLoss = Convert.ToDouble(betCells[betStart + 5].InnerText) - commissionValue;
                         }
                         catch
                         {
@@ -457,199 +452,199 @@ namespace Quavodor.Common.Betfair
                         bfData.Add(new BetfairSettledBet
                         {
                             betId = betId,
-                            betRef = item3.BetType,
+                            betRef = market.BetType,
                             selectionName = selectionName,
                             odds = odds,
                             stake = stake,
                             isLayBet = isLayBet,
-                            date = DateTime.ParseExact(text3, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                            time = text4,
-                            pl = result3.ToString(),
-                            result = ((result3 > 0.0) ? "won" : ((result3 < 0.0) ? "lost" : "refund")),
-                            eventData = item3.EventData,
-                            sport = item2.Name,
-                            commission = text
+                            date = DateTime.ParseExact(placedDate, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                            time = placedTime,
+                            pl = profitLoss.ToString(),
+                            result = ((profitLoss > 0.0) ? "won" : ((profitLoss < 0.0) ? "lost" : "refund")),
+                            eventData = market.EventData,
+                            sport = sportEntry.Name,
+                            commission = commission
                         });
                     }
                     // Ten or more cells means a second bet. The first row becomes a "Trade"
                     // summary holding the combined P/L and stake.
-                    if (htmlNodeCollection4.Count >= 10)
+                    if (betCells.Count >= 10)
                     {
-                        document2.LoadHtml(htmlNodeCollection4[num].OuterHtml.ToString());
-                        if (htmlNodeCollection4[num].OuterHtml.Contains("href"))
+                        partDocument.LoadHtml(betCells[nextBetStart].OuterHtml);
+                        if (betCells[nextBetStart].OuterHtml.Contains("href"))
                         {
-                            selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
-                            betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                            selectionName = partDocument.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                            betId = partDocument.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
                                 ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
                                 .Split(new char[] { '&' })[0];
                         }
                         else
                         {
-                            selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                            selectionName = partDocument.DocumentNode.SelectSingleNode("//td").InnerText;
                         }
                         if (!string.IsNullOrEmpty(selectionName))
                         {
-                            string text2 = htmlNodeCollection4[num + 1].InnerText;
-                            double result4 = 0.0;
-                            bool num4 = double.TryParse(text2, out result4);
-                            string odds2 = string.Empty;
-                            string text5 = string.Empty;
-                            string text6 = string.Empty;
-                            int num5 = num;
-                            if (!num4)
+                            string secondCell = betCells[nextBetStart + 1].InnerText;
+                            double secondCellValue = 0.0;
+                            bool isNumeric = double.TryParse(secondCell, out secondCellValue);
+                            string odds = string.Empty;
+                            string placedDate = string.Empty;
+                            string placedTime = string.Empty;
+                            int betStart = nextBetStart;
+                            if (!isNumeric)
                             {
-                                num5++;
+                                betStart++;
                             }
-                            num = num5 + 6;
-                            odds2 = htmlNodeCollection4[num5 + 1].InnerText;
-                            string stake2 = htmlNodeCollection4[num5 + 2].InnerText;
-                            string isLayBet2 = ((htmlNodeCollection4[num5 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
-                            if (htmlNodeCollection4[num5 + 4].InnerText.Trim().Contains(" "))
+                            nextBetStart = betStart + 6;
+                            odds = betCells[betStart + 1].InnerText;
+                            string stake = betCells[betStart + 2].InnerText;
+                            string isLayBet = ((betCells[betStart + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                            if (betCells[betStart + 4].InnerText.Trim().Contains(" "))
                             {
-                                text5 = htmlNodeCollection4[num5 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
-                                text6 = htmlNodeCollection4[num5 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                                placedDate = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                                placedTime = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
                             }
-                            if (string.IsNullOrEmpty(text5))
+                            if (string.IsNullOrEmpty(placedDate))
                             {
-                                text5 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
-                                text6 = bfData.Last().time;
+                                placedDate = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                                placedTime = bfData.Last().time;
                                 betId = bfData.Last().betId + "_1";
                             }
-                            double result5 = 0.0;
-                            double.TryParse(text, out result5);
-                            double result6 = 0.0;
+                            double commissionValue = 0.0;
+                            double.TryParse(commission, out commissionValue);
+                            double profitLoss = 0.0;
                             try
                             {
-                                result6 = Convert.ToDouble(htmlNodeCollection4[num5 + 5].InnerText) - result5;
+                                profitLoss = Convert.ToDouble(betCells[betStart + 5].InnerText) - commissionValue;
                             }
                             catch
                             {
                             }
-                            BetfairSettledBet betfairSettledBet = bfData.Last();
-                            BetfairSettledBet item4 = betfairSettledBet.Clone();
+                            BetfairSettledBet trade = bfData.Last();
+                            BetfairSettledBet firstBet = trade.Clone();
                             // The commission is added back, so the summary P/L is first-bet P/L
                             // plus second-bet P/L plus one commission.
-                            double num6 = Convert.ToDouble(betfairSettledBet.pl) + result6 + result5;
-                            betfairSettledBet.selectionName = "Trade";
-                            betfairSettledBet.pl = num6.ToString();
-                            betfairSettledBet.stake = (Convert.ToDouble(betfairSettledBet.stake) + Convert.ToDouble(stake2)).ToString();
-                            betfairSettledBet.odds = string.Empty;
-                            betfairSettledBet.result = ((num6 > 0.0) ? "won" : ((num6 < 0.0) ? "lost" : "refund"));
+                            double tradeProfitLoss = Convert.ToDouble(trade.pl) + profitLoss + commissionValue;
+                            trade.selectionName = "Trade";
+                            trade.pl = tradeProfitLoss.ToString();
+                            trade.stake = (Convert.ToDouble(trade.stake) + Convert.ToDouble(stake)).ToString();
+                            trade.odds = string.Empty;
+                            trade.result = ((tradeProfitLoss > 0.0) ? "won" : ((tradeProfitLoss < 0.0) ? "lost" : "refund"));
                             // The copy of the first bet is kept as a detail row without P/L or
                             // commission.
-                            item4.pl = string.Empty;
-                            item4.commission = string.Empty;
-                            bfData.Add(item4);
+                            firstBet.pl = string.Empty;
+                            firstBet.commission = string.Empty;
+                            bfData.Add(firstBet);
                             bfData.Add(new BetfairSettledBet
                             {
-                                betId = betfairSettledBet.betId,
-                                betRef = item3.BetType,
+                                betId = trade.betId,
+                                betRef = market.BetType,
                                 selectionName = selectionName,
-                                odds = odds2,
-                                stake = stake2,
-                                isLayBet = isLayBet2,
-                                date = DateTime.ParseExact(text5, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                                time = text6,
-                                result = ((result6 > 0.0) ? "won" : ((result6 < 0.0) ? "lost" : "refund")),
-                                eventData = item3.EventData,
-                                sport = item2.Name
+                                odds = odds,
+                                stake = stake,
+                                isLayBet = isLayBet,
+                                date = DateTime.ParseExact(placedDate, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                time = placedTime,
+                                result = ((profitLoss > 0.0) ? "won" : ((profitLoss < 0.0) ? "lost" : "refund")),
+                                eventData = market.EventData,
+                                sport = sportEntry.Name
                             });
                         }
                     }
                     // Fifteen or more cells means a third bet, which is folded into the same
                     // summary.
-                    if (htmlNodeCollection4.Count >= 15)
+                    if (betCells.Count >= 15)
                     {
-                        document2.LoadHtml(htmlNodeCollection4[num].OuterHtml.ToString());
-                        if (htmlNodeCollection4[num].OuterHtml.Contains("href"))
+                        partDocument.LoadHtml(betCells[nextBetStart].OuterHtml);
+                        if (betCells[nextBetStart].OuterHtml.Contains("href"))
                         {
-                            selectionName = document2.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
-                            betId = document2.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
+                            selectionName = partDocument.DocumentNode.SelectSingleNode("//a").InnerHtml?.Split(new string[1] { "\n" }, StringSplitOptions.None)[0];
+                            betId = partDocument.DocumentNode.SelectSingleNode("//a").Attributes.Where((HtmlAttribute x) => x.Name == "href").FirstOrDefault()
                                 ?.Value.Split(new string[1] { "betId=" }, StringSplitOptions.None)[1]
                                 .Split(new char[] { '&' })[0];
                         }
                         else
                         {
-                            selectionName = document2.DocumentNode.SelectSingleNode("//td").InnerText;
+                            selectionName = partDocument.DocumentNode.SelectSingleNode("//td").InnerText;
                         }
                         if (!string.IsNullOrEmpty(selectionName))
                         {
-                            string text2 = htmlNodeCollection4[num + 1].InnerText;
-                            double result7 = 0.0;
-                            bool num7 = double.TryParse(text2, out result7);
-                            string odds3 = string.Empty;
-                            string text7 = string.Empty;
-                            string text8 = string.Empty;
-                            int num8 = num;
-                            if (!num7)
+                            string secondCell = betCells[nextBetStart + 1].InnerText;
+                            double secondCellValue = 0.0;
+                            bool isNumeric = double.TryParse(secondCell, out secondCellValue);
+                            string odds = string.Empty;
+                            string placedDate = string.Empty;
+                            string placedTime = string.Empty;
+                            int betStart = nextBetStart;
+                            if (!isNumeric)
                             {
-                                num8++;
+                                betStart++;
                             }
-                            odds3 = htmlNodeCollection4[num8 + 1].InnerText;
-                            string stake3 = htmlNodeCollection4[num8 + 2].InnerText;
-                            string isLayBet3 = ((htmlNodeCollection4[num8 + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
-                            if (htmlNodeCollection4[num8 + 4].InnerText.Trim().Contains(" "))
+                            odds = betCells[betStart + 1].InnerText;
+                            string stake = betCells[betStart + 2].InnerText;
+                            string isLayBet = ((betCells[betStart + 3].InnerText.Trim().ToLower() == "lay") ? "True" : "False");
+                            if (betCells[betStart + 4].InnerText.Trim().Contains(" "))
                             {
-                                text7 = htmlNodeCollection4[num8 + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
-                                text8 = htmlNodeCollection4[num8 + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
+                                placedDate = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[0];
+                                placedTime = betCells[betStart + 4].InnerText.Trim().Split(new char[] { ' ' })[1];
                             }
-                            if (string.IsNullOrEmpty(text7))
+                            if (string.IsNullOrEmpty(placedDate))
                             {
-                                text7 = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
-                                text8 = bfData.Last().time;
+                                placedDate = DateTime.ParseExact(bfData.Last().date, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("dd-MMM-yy");
+                                placedTime = bfData.Last().time;
                                 betId = bfData.Last().betId + "_1";
                             }
-                            double result8 = 0.0;
-                            double.TryParse(text, out result8);
-                            double result9 = 0.0;
+                            double commissionValue = 0.0;
+                            double.TryParse(commission, out commissionValue);
+                            double profitLoss = 0.0;
                             try
                             {
-                                result9 = Convert.ToDouble(htmlNodeCollection4[num8 + 5].InnerText) - result8;
+                                profitLoss = Convert.ToDouble(betCells[betStart + 5].InnerText) - commissionValue;
                             }
                             catch
                             {
                             }
                             // After a two-bet trade, the summary sits three entries from the end,
                             // before the two detail rows.
-                            BetfairSettledBet betfairSettledBet2 = bfData[bfData.Count() - 3];
-                            double num9 = Convert.ToDouble(betfairSettledBet2.pl) + result9 + result8;
-                            betfairSettledBet2.pl = num9.ToString();
-                            betfairSettledBet2.stake = (Convert.ToDouble(betfairSettledBet2.stake) + Convert.ToDouble(stake3)).ToString();
-                            betfairSettledBet2.result = ((num9 > 0.0) ? "won" : ((num9 < 0.0) ? "lost" : "refund"));
+                            BetfairSettledBet trade = bfData[bfData.Count() - 3];
+                            double tradeProfitLoss = Convert.ToDouble(trade.pl) + profitLoss + commissionValue;
+                            trade.pl = tradeProfitLoss.ToString();
+                            trade.stake = (Convert.ToDouble(trade.stake) + Convert.ToDouble(stake)).ToString();
+                            trade.result = ((tradeProfitLoss > 0.0) ? "won" : ((tradeProfitLoss < 0.0) ? "lost" : "refund"));
                             bfData.Add(new BetfairSettledBet
                             {
-                                betId = betfairSettledBet2.betId,
-                                betRef = item3.BetType,
+                                betId = trade.betId,
+                                betRef = market.BetType,
                                 selectionName = selectionName,
-                                odds = odds3,
-                                stake = stake3,
-                                isLayBet = isLayBet3,
-                                date = DateTime.ParseExact(text7, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
-                                time = text8,
-                                result = ((result9 > 0.0) ? "won" : ((result9 < 0.0) ? "lost" : "refund")),
-                                eventData = item3.EventData,
-                                sport = item2.Name
+                                odds = odds,
+                                stake = stake,
+                                isLayBet = isLayBet,
+                                date = DateTime.ParseExact(placedDate, "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy").Replace("-", "/"),
+                                time = placedTime,
+                                result = ((profitLoss > 0.0) ? "won" : ((profitLoss < 0.0) ? "lost" : "refund")),
+                                eventData = market.EventData,
+                                sport = sportEntry.Name
                             });
                         }
                     }
                 }
             }
-            string text9 = string.Empty;
-            foreach (BetfairSettledBet item5 in bfData)
+            string resultData = string.Empty;
+            foreach (BetfairSettledBet bet in bfData)
             {
-                if (item5.sport.ToLower().Contains("racing"))
+                if (bet.sport.ToLower().Contains("racing"))
                 {
-                    item5.eventData = item5.eventData.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (item5.betRef.StartsWith("R") ? (" " + item5.betRef.Split(new char[] { ' ' })[0]) : string.Empty);
-                    item5.betRef = ((!item5.betRef.ToLower().Contains("to be placed")) ? "Win" : "Place");
+                    bet.eventData = bet.eventData.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (bet.betRef.StartsWith("R") ? (" " + bet.betRef.Split(new char[] { ' ' })[0]) : string.Empty);
+                    bet.betRef = ((!bet.betRef.ToLower().Contains("to be placed")) ? "Win" : "Place");
                 }
-                if (item5.selectionName == "Trade")
+                if (bet.selectionName == "Trade")
                 {
-                    item5.betRef = "Multi";
+                    bet.betRef = "Multi";
                 }
                 // This builds the same columns as the current loader.
-                text9 += Environment.NewLine + item5.date + "," + item5.time + ":00,Betfair," + item5.sport + ",," + item5.selectionName.Replace(",", "").Trim() + "," + item5.betRef + "," + item5.eventData + "," + item5.stake + "," + item5.odds + "," + item5.result + "," + item5.pl + ",," + item5.betId + ",,FALSE," + item5.isLayBet + "," + item5.commission;
+                resultData += Environment.NewLine + bet.date + "," + bet.time + ":00,Betfair," + bet.sport + ",," + bet.selectionName.Replace(",", "").Trim() + "," + bet.betRef + "," + bet.eventData + "," + bet.stake + "," + bet.odds + "," + bet.result + "," + bet.pl + ",," + bet.betId + ",,FALSE," + bet.isLayBet + "," + bet.commission;
             }
-            return text9;
+            return resultData;
         }
 
         public async Task<string> LoadSettledBet()
@@ -814,30 +809,30 @@ namespace Quavodor.Common.Betfair
             {
                 betfairResponseUnsettled = JsonConvert.DeserializeObject<BetfairResponseUnsettled>(pageSource);
             }
-            string text = string.Empty;
+            string resultData = string.Empty;
             if (betfairResponseUnsettled?.bets != null)
             {
-                foreach (Bet item in betfairResponseUnsettled.bets)
+                foreach (Bet bet in betfairResponseUnsettled.bets)
                 {
-                    string date = DateTime.ParseExact(item.placedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-                    string time = item.placedDate.Split(' ')[1].ToString();
-                    string isLayBet = ((item.side.ToLower() == "lay") ? "True" : "False");
+                    string date = DateTime.ParseExact(bet.placedDate.Split(' ')[0], "dd-MMM-yy", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+                    string time = bet.placedDate.Split(' ')[1];
+                    string isLayBet = ((bet.side.ToLower() == "lay") ? "True" : "False");
                     // The sport is the fifth '/'-separated segment (index 4) of marketLink.
-                    string sport = item.marketLink.Split('/')[4].ToString();
+                    string sport = bet.marketLink.Split('/')[4];
                     if (sport.ToLower().Contains("racing"))
                     {
                         // The same racing rewrite is applied as for settled bets, but on the
                         // fetched objects in place.
-                        item.eventDescription = item.eventDescription.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (item.marketName.StartsWith("R") ? (" " + item.marketName.Split(' ').First()) : string.Empty);
-                        item.marketName = ((!item.marketName.ToLower().Contains("to be placed")) ? "Win" : "Place");
+                        bet.eventDescription = bet.eventDescription.Split(new string[1] { " (" }, StringSplitOptions.None)[0] + (bet.marketName.StartsWith("R") ? (" " + bet.marketName.Split(' ').First()) : string.Empty);
+                        bet.marketName = ((!bet.marketName.ToLower().Contains("to be placed")) ? "Win" : "Place");
                     }
                     // Open bets are written as Pending with a P/L of 0 and an empty commission.
                     // The time is written without ":00", and the bet id keeps only the part after
                     // its last ':'. Commas are stripped from the names, as for settled bets.
-                    text += Environment.NewLine + date + "," + time + ",Betfair," + sport + ",," + item.selectionName?.Replace(",", "") + "," + item.marketName?.Replace(",", "") + "," + item.eventDescription?.Replace(",", "") + "," + item.stake + "," + item.odds + ",Pending,0,," + item.betId.Split(':').Last() + ",,FALSE," + isLayBet + ",";
+                    resultData += Environment.NewLine + date + "," + time + ",Betfair," + sport + ",," + bet.selectionName?.Replace(",", "") + "," + bet.marketName?.Replace(",", "") + "," + bet.eventDescription?.Replace(",", "") + "," + bet.stake + "," + bet.odds + ",Pending,0,," + bet.betId.Split(':').Last() + ",,FALSE," + isLayBet + ",";
                 }
             }
-            return text;
+            return resultData;
         }
     }
 }
