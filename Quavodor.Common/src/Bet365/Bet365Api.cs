@@ -69,11 +69,11 @@ namespace Quavodor.Common.Bet365
                     postStream.Write(postBytes, 0, postBytes.Length);
                 }
 
-                using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                using (HttpWebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
                 {
                     // These cookies carry the session. The success check below counts them, and
                     // every later request copies them into its own new CookieContainer.
-                    cookie.Add((response as HttpWebResponse).Cookies);
+                    cookie.Add(response.Cookies);
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
                         // read the data in a string
@@ -117,7 +117,7 @@ namespace Quavodor.Common.Bet365
                         postStream.Write(postBytes, 0, postBytes.Length);
                     }
 
-                    using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                    using (WebResponse response = await getRequest.GetResponseAsync())
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
@@ -168,7 +168,7 @@ namespace Quavodor.Common.Bet365
 
                 foreach (Bet365SettledBet myBet in myBetList)
                 {
-                    double plan = 0;
+                    double pl = 0;
                     string status = "", type = "", fixture = "";
                     // result has the form "status#type#event#selection#odds~" for each leg, as
                     // built by getBetRefWithCashout. A single leg means a single bet. A bet whose
@@ -177,17 +177,17 @@ namespace Quavodor.Common.Bet365
                     if (result.Length == 1)
                     {
                         string[] resultVar = result[0].Split('#');
-                        status = Convert.ToString(resultVar[0]);
+                        status = resultVar[0];
                         try
                         {
                             // For a win, P/L is the net figure. For example, a return of 25.00 on
                             // a stake of 10 gives 15. Placed is reported as Lost at minus the
                             // stake. Any other status becomes Pending with P/L 0.
                             if (status == "Won")
-                                plan = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
+                                pl = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
                             else if (status == "Lost" || status == "Placed")
                             {
-                                plan = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
+                                pl = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
                                 status = "Lost";
                             }
                             else
@@ -196,49 +196,49 @@ namespace Quavodor.Common.Bet365
                         catch { }
                         if (resultVar.Length >= 2)
                         {
-                            type = Convert.ToString(resultVar[1]);
+                            type = resultVar[1];
                             // The event cell is cut at the first "&nbsp;", so only the text before
                             // it is kept.
-                            string[] eventVar = Convert.ToString(resultVar[2]).Split(new string[] { "&nbsp;" }, StringSplitOptions.None);
+                            string[] eventVar = resultVar[2].Split(new string[] { "&nbsp;" }, StringSplitOptions.None);
                             if (eventVar.Length >= 1)
                             {
                                 fixture = eventVar[0];
                             }
                         }
                         // Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes
-                        resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,," + myBet.selectionName.Replace(",", "").Trim() + "," + type + "," + fixture + "," + myBet.stake + "," + myBet.odds + "," + status + "," + plan.ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
+                        resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,," + myBet.selectionName.Replace(",", "").Trim() + "," + type + "," + fixture + "," + myBet.stake + "," + myBet.odds + "," + status + "," + pl.ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
                     }
                     else
                     {
                         // A multi starts as Won and any Lost or Placed leg flips it to Lost. A leg
                         // still open makes a multi with no lost leg Pending, with a P/L of 0.
                         var allFinalStatus = "Won";
-                        var allFinalOdds = (double)1;
+                        var allFinalOdds = 1d;
                         var allEventNames = string.Empty;
                         foreach (string r in result)
                         {
                             string[] resultVar = r.Split('#');
-                            status = Convert.ToString(resultVar[0]);
+                            status = resultVar[0];
                             try
                             {
                                 if (status == "Won")
-                                    plan = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
+                                    pl = Convert.ToDouble(myBet.returnAmount, CultureInfo.InvariantCulture) - Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture);
                                 else if (status == "Lost" || status == "Placed")
                                 {
                                     allFinalStatus = "Lost";
                                     status = "Lost";
-                                    plan = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
+                                    pl = (-1 * Convert.ToDouble(myBet.stake, CultureInfo.InvariantCulture));
                                 }
                                 else if (allFinalStatus == "Won")
                                     allFinalStatus = "Pending";
                             }
                             catch { }
 
-                            var currentOdds = (double)0;
+                            var currentOdds = 0d;
                             if (resultVar.Length >= 2)
                             {
-                                type = Convert.ToString(resultVar[1]);
-                                string[] eventVar = Convert.ToString(resultVar[2]).Split(new string[] { "&nbsp;" }, StringSplitOptions.None);
+                                type = resultVar[1];
+                                string[] eventVar = resultVar[2].Split(new string[] { "&nbsp;" }, StringSplitOptions.None);
                                 if (eventVar.Length >= 1)
                                 {
                                     fixture = eventVar[0];
@@ -256,9 +256,9 @@ namespace Quavodor.Common.Bet365
 
                         // The multi is only written when the product is above 1. This drops multis
                         // with any unparsable leg, and the leg rows are dropped with them.
-                        if (allFinalOdds > (double)1)
+                        if (allFinalOdds > 1)
                         {
-                            resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,,,Multi,Multi," + myBet.stake + "," + allFinalOdds.ToString("0.00", CultureInfo.InvariantCulture) + "," + allFinalStatus + "," + (allFinalStatus == "Pending" ? 0 : plan).ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
+                            resultData += Environment.NewLine + myBet.date + "," + myBet.time + " , Bet365,,,,Multi,Multi," + myBet.stake + "," + allFinalOdds.ToString("0.00", CultureInfo.InvariantCulture) + "," + allFinalStatus + "," + (allFinalStatus == "Pending" ? 0 : pl).ToString(CultureInfo.InvariantCulture) + ",," + myBet.betRef + ",,FALSE,FALSE,";
                             resultData += allEventNames;
                         }
                     }
@@ -288,7 +288,7 @@ namespace Quavodor.Common.Bet365
 
                     string outData = string.Empty;
 
-                    using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                    using (HttpWebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
@@ -298,12 +298,11 @@ namespace Quavodor.Common.Bet365
 
                         // Cookies set by the history page are merged back into the shared
                         // collection so that later requests carry them.
-                        cookie.Add((response as HttpWebResponse).Cookies);
+                        cookie.Add(response.Cookies);
                     }
 
                     HtmlDocument htmlDoc = new HtmlDocument();
                     htmlDoc.LoadHtml(outData);
-                    List<string> bets = new List<string>();
 
                     var betsNodes = htmlDoc.DocumentNode.SelectNodes("//div[contains(@class,'fn-bet-summary-record')]");
                     if (betsNodes != null)
@@ -352,8 +351,8 @@ namespace Quavodor.Common.Bet365
                                 // A bet is collected once per betRef, and cashed-out bets are
                                 // never collected. A repeated betId makes Dictionary.Add throw,
                                 // and the catch below skips that one node.
-                                var params1 = myBets.Values.Where(betIn => betIn.betRef == settledBet.betRef).ToList();
-                                if (params1.Count == 0 && !isCashout)
+                                var sameRefBets = myBets.Values.Where(betIn => betIn.betRef == settledBet.betRef).ToList();
+                                if (sameRefBets.Count == 0 && !isCashout)
                                 {
                                     myBets.Add(settledBet.betId, settledBet);
                                     myBetList.Add(settledBet);
@@ -445,7 +444,7 @@ namespace Quavodor.Common.Bet365
                         postStream.Write(postBytes, 0, postBytes.Length);
                     }
 
-                    using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                    using (WebResponse response = await getRequest.GetResponseAsync())
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
@@ -458,13 +457,11 @@ namespace Quavodor.Common.Bet365
                     // counts as a failed try and is retried.
                     if (outData.Contains("bet365-error-container-body"))
                     {
-                        string exp = "";
                         throw new Exception();
                     }
 
                     HtmlDocument htmlDoc = new HtmlDocument();
                     htmlDoc.LoadHtml(outData);
-                    List<string> bets = new List<string>();
 
                     var betsNodes = htmlDoc.DocumentNode.SelectNodes("//div[contains(@class,'fn-bet-summary-record')]");
                     if (betsNodes != null)
@@ -502,8 +499,8 @@ namespace Quavodor.Common.Bet365
                                     isCashout = betDetails.Item4;
                                 }
 
-                                var params1 = myBets.Values.Where(betIn => betIn.betRef == settledBet.betRef).ToList();
-                                if (params1.Count == 0 && !isCashout)
+                                var sameRefBets = myBets.Values.Where(betIn => betIn.betRef == settledBet.betRef).ToList();
+                                if (sameRefBets.Count == 0 && !isCashout)
                                 {
                                     myBets.Add(settledBet.betId, settledBet);
                                     myBetList.Add(settledBet);

@@ -81,7 +81,7 @@ namespace Quavodor.Common.Bet365
                     getRequest.Accept = "*/*";
                     getRequest.Referer = "https://" + country + "/he/Authenticated/History/Display/?rt=1&ht=4";
                     string outputData = string.Empty;
-                    using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                    using (WebResponse response = await getRequest.GetResponseAsync())
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("iso-8859-1")))
                         {
@@ -140,7 +140,7 @@ namespace Quavodor.Common.Bet365
                     getRequest.Accept = "*/*";
                     getRequest.Referer = "https://" + country + "/he/Authenticated/History/Display/?rt=3&ht=4";
 
-                    using (WebResponse response = await getRequest.GetResponseAsync() as HttpWebResponse)
+                    using (WebResponse response = await getRequest.GetResponseAsync())
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("iso-8859-1")))
                         {
