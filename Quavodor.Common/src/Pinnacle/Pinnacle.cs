@@ -262,7 +262,7 @@ namespace Quavodor.Common.Pinnacle
                             try
                             {
                                 //Find sport
-                                string sport2 = sports.sports.Where(s => s.id == leg.sportId).FirstOrDefault().name;
+                                string legSport = sports.sports.Where(s => s.id == leg.sportId).FirstOrDefault().name;
                                 string league = string.Empty;
                                 try
                                 {
@@ -285,7 +285,7 @@ namespace Quavodor.Common.Pinnacle
                                 {
                                     selection = leg.teamName;
                                 }
-                                resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Pinnacle," + sport2?.Replace(",", "") + "," + league?.Replace(",", "") + "," + selection?.Replace(",", "") + "," + leg.legBetType + "," + leg.team1?.Replace(",", "") + " v " + leg.team2?.Replace(",", "") + ",," + leg.price.ToString(CultureInfo.InvariantCulture) + "," + leg.legBetStatus;
+                                resultData += Environment.NewLine + bet.placedAt.ToLocalTime().ToString("d/M/yyyy", CultureInfo.InvariantCulture) + "," + bet.placedAt.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ",Pinnacle," + legSport?.Replace(",", "") + "," + league?.Replace(",", "") + "," + selection?.Replace(",", "") + "," + leg.legBetType + "," + leg.team1?.Replace(",", "") + " v " + leg.team2?.Replace(",", "") + ",," + leg.price.ToString(CultureInfo.InvariantCulture) + "," + leg.legBetStatus;
                                 // Leg rows repeat the parent's betId so the spreadsheet can group
                                 // them. Live bet is always written as FALSE.
                                 resultData += ",,," + bet.betId.ToString() + ",,FALSE,,," + leg.eventId.ToString();

@@ -157,7 +157,7 @@ namespace Quavodor.Common.Sportmarket
         /// Returns the raw CSV export for the constructor's range; a WebException is thrown to the
         /// caller. The Login token is sent as both the session header and the authorization header.
         /// </summary>
-        public async Task<string> GetAllSettledBetsCsv(string guid)
+        public async Task<string> GetAllSettledBetsCsv(string token)
         {
             try
             {
@@ -172,8 +172,8 @@ namespace Quavodor.Common.Sportmarket
                 headers.Add("Accept-Language:en-US,en;q=0.5");
                 headers.Add("Accept-Encoding: deflate");
                 headers.Add("Accept-Encoding: deflate");
-                headers.Add("session: " + guid);
-                headers.Add("authorization: " + guid);
+                headers.Add("session: " + token);
+                headers.Add("authorization: " + token);
                 getRequest.AutomaticDecompression = DecompressionMethods.Deflate;
 
                 string responseData = string.Empty;
@@ -200,13 +200,13 @@ namespace Quavodor.Common.Sportmarket
         /// request throws its WebException; any other exception stops the loop and returns the
         /// header and the rows built so far.
         /// </summary>
-        public async Task<string> GetAllSettledBets(string guid)
+        public async Task<string> GetAllSettledBets(string token)
         {
             var resultData = "Date,Time,Bookmaker,Sport,League,Selection,Bet type,Fixture/Event,Stake,Odds,Result,P/L,Promo bet,Betid,Tipster,Live bet,Lay bet,Commision %,Notes";
 
             try
             {
-                var bets = await LoadBets(guid);
+                var bets = await LoadBets(token);
                 // Partial fills share an Order_id. Grouping merges them into one row, and the
                 // first fill supplies the descriptive fields.
                 var groupedBets = bets.GroupBy(b => b.Order_id);
@@ -278,9 +278,9 @@ namespace Quavodor.Common.Sportmarket
         /// Skips the first line of the export as its header. Lines are split on CRLF or LF,
         /// whichever the export uses.
         /// </summary>
-        public async Task<List<SportmarketBet>> LoadBets(string guid)
+        public async Task<List<SportmarketBet>> LoadBets(string token)
         {
-            var csv = await GetAllSettledBetsCsv(guid);
+            var csv = await GetAllSettledBetsCsv(token);
             var res = new List<SportmarketBet>();
             if (!string.IsNullOrEmpty(csv))
             {

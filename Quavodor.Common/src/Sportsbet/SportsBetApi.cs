@@ -31,7 +31,7 @@ namespace Quavodor.Common.Sportsbet
         /// Filled by the history calls and later filtered and de-duplicated in place, so the
         /// instance is meant for one CSV run.
         /// </summary>
-        public List<TransactionData> List = new List<TransactionData>();
+        public List<TransactionData> TransactionList = new List<TransactionData>();
         public List<BetList> PendingList = new List<BetList>();
         public SportsBetApi(string token,string startDate,string endDate)
         {
@@ -61,7 +61,7 @@ namespace Quavodor.Common.Sportsbet
                             str = streamReader.ReadToEnd();
                     }
                     SportsbetApiBetHistoryResponse listData = JsonConvert.DeserializeObject<SportsbetApiBetHistoryResponse>(str);
-                    List.AddRange(listData.transactionList);
+                    TransactionList.AddRange(listData.transactionList);
                     // Pause between pages to space out requests.
                     await Task.Delay(2000);
                     // A full page of 50 implies more rows may follow; the last row's id and time
@@ -85,7 +85,7 @@ namespace Quavodor.Common.Sportsbet
         public async Task<bool> GetSportbetHistory(string LastItemId, string LastTime)
         {
             // Same retry rule as the first page; a retry resends the same cursor, and rows already
-            // added by a page that failed after AddRange stay in List.
+            // added by a page that failed after AddRange stay in TransactionList.
             int i = 0;
             while (i < 3)
             {
@@ -101,7 +101,7 @@ namespace Quavodor.Common.Sportsbet
                             str = streamReader.ReadToEnd();
                     }
                     SportsbetApiBetHistoryResponse listData = JsonConvert.DeserializeObject<SportsbetApiBetHistoryResponse>(str);
-                    List.AddRange(listData.transactionList);
+                    TransactionList.AddRange(listData.transactionList);
                     await Task.Delay(2000);
                     if (listData.transactionList.Count == 50)
                         await GetSportbetHistory(listData.transactionList.LastOrDefault().transactionId.ToString(), ConvertTime.UnixTimeToDateTimeFromSportBet(listData.transactionList.LastOrDefault().time).ToString("yyyy-MM-dd+HH:mm:ss", CultureInfo.InvariantCulture).Replace("-", "%2d").Replace(":", "%3a"));
@@ -124,18 +124,18 @@ namespace Quavodor.Common.Sportsbet
             // including the stake rows needed for cash-outs and times.
             await GetSportbetFirstHistory();
 
-            List<TransactionData> tempList = new List<TransactionData>(List);
+            List<TransactionData> tempList = new List<TransactionData>(TransactionList);
 
             // Keeps only stake, win and cash-out rows; the unfiltered copy in tempList is still
             // used for lookups.
-            List.RemoveAll(x => x.type != "Bet Stake" && x.type != "Won" && x.type != "Win" && x.type != "Cashed Out");
+            TransactionList.RemoveAll(x => x.type != "Bet Stake" && x.type != "Won" && x.type != "Win" && x.type != "Cashed Out");
             // One row per bet: the first transaction seen for each betId wins, which with
             // newest-first ordering is the latest event for that bet.
-            List = List.GroupBy(x => x.betId).Select(x => x.First()).ToList();
+            TransactionList = TransactionList.GroupBy(x => x.betId).Select(x => x.First()).ToList();
 
             await GetSportbetPendingList();
 
-            foreach (var data in List)
+            foreach (var data in TransactionList)
             {
                 try
                 {

@@ -946,8 +946,7 @@ namespace Quavodor.Common.Tab
         /// </summary>
         private long GetEpochMilliSeconds()
         {
-            var y = DateTime.Now.ToUniversalTime();
-            return (long)y.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            return (long)DateTime.Now.ToUniversalTime().Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
         }
 
         /// <summary>
