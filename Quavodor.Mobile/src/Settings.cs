@@ -38,12 +38,12 @@ namespace Quavodor.Mobile
             get
             {
                 AuthenticationResult auth = new AuthenticationResult();
-                string accessToken = AppSettings.GetValueOrDefault("AuthenticationResult", string.Empty);
+                string storedResult = AppSettings.GetValueOrDefault("AuthenticationResult", string.Empty);
 
                 // With nothing stored, an empty AuthenticationResult is returned rather than null.
-                if (!string.IsNullOrEmpty(accessToken))
+                if (!string.IsNullOrEmpty(storedResult))
                 {
-                    auth = JsonConvert.DeserializeObject<AuthenticationResult>(accessToken);
+                    auth = JsonConvert.DeserializeObject<AuthenticationResult>(storedResult);
                 }
 
                 return auth;

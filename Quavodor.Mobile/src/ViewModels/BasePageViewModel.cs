@@ -67,7 +67,7 @@ namespace Quavodor.Mobile.ViewModels
 
         public string Email => Settings.authenticationResult?.Email;
 
-        public string Version => "Version - 1.04";
+        public string Version => Settings.Version;
 
         public void RaisePropertyChanged<T>(Expression<Func<T>> propertyExpr)
         {

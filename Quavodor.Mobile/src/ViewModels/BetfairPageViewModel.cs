@@ -94,18 +94,18 @@ namespace Quavodor.Mobile.ViewModels
                 Status = "Logging into Betfair...";
                 // As with the other bookmakers, one day is added to the end so the final day is
                 // included.
-                var api365 = new BetfairApi(BetfairUserName, BetfairPassword, StartDateTime, EndDateTime.AddDays(1));
-                bool isLoggedIn = await api365.Login();
+                var api = new BetfairApi(BetfairUserName, BetfairPassword, StartDateTime, EndDateTime.AddDays(1));
+                bool isLoggedIn = await api.Login();
 
                 // When the login requires a code, the result from Login is replaced by the result
                 // of the code check; a cancelled or empty prompt counts as a failed login.
-                if (api365.IsTokenAuth)
+                if (api.IsTokenAuth)
                 {
                     // The prompt accepts at most 7 characters and uses the numeric keyboard.
                     string code = await Xamarin.Forms.Application.Current.MainPage.DisplayPromptAsync("Betfair !", "Enter Verification Code ?", "OK", "Cancel", null, 7, Xamarin.Forms.Keyboard.Numeric);
                     if (!string.IsNullOrEmpty(code))
                     {
-                        isLoggedIn = await api365.VerifyToken(code);
+                        isLoggedIn = await api.VerifyToken(code);
                     }
                     else
                     {
@@ -117,7 +117,7 @@ namespace Quavodor.Mobile.ViewModels
                 {
                     Status = "Loading Betfair Settled Bets...";
 
-                    string resultsCSV = await api365.LoadBets();
+                    string resultsCSV = await api.LoadBets();
 
                     Status = "Syncing Betfair Settled Bets...";
                     var fileName = "Betfair_" + DateTime.Now.ToString("ddMMyyyy") + ".csv";

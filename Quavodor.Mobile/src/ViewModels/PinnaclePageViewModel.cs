@@ -82,14 +82,14 @@ namespace Quavodor.Mobile.ViewModels
 
                 Status = "Logging into Pinnacle...";
                 // One day is added to the end so bets settled on the chosen end day are included.
-                var apiPro = new PinnacleApi(PinnacleUserName, PinnaclePassword, StartDateTime, EndDateTime.AddDays(1));
+                var api = new PinnacleApi(PinnacleUserName, PinnaclePassword, StartDateTime, EndDateTime.AddDays(1));
                 // A successful LoadSports call is what decides whether the login counts as
                 // successful here.
-                if (await apiPro.LoadSports())
+                if (await api.LoadSports())
                 {
                     Status = "Loading Pinnacle Settled Bets...";
 
-                    string resultsCSV = await apiPro.GetAllSettledBets();
+                    string resultsCSV = await api.GetAllSettledBets();
 
                     Status = "Syncing Pinnacle Settled Bets...";
                     var fileName = "Pinnacle_" + DateTime.Now.ToString("ddMMyyyy") + ".csv";

@@ -79,15 +79,15 @@ namespace Quavodor.Mobile.ViewModels
                 
                 Status = "Logging into Sportmarket...";
                 // The range end is moved forward one day so the last chosen day is included.
-                var api365 = new SportmarketApi(SportmarketUserName, SportmarketPassword, StartDateTime, EndDateTime.AddDays(1));
-                // Login returns the user id, or null on failure; that id is then needed to fetch
-                // the bets.
-                var userId = await api365.Login();
-                if (userId != null)
+                var api = new SportmarketApi(SportmarketUserName, SportmarketPassword, StartDateTime, EndDateTime.AddDays(1));
+                // Login returns the session token, or null on failure; that token is then needed to
+                // fetch the bets.
+                var token = await api.Login();
+                if (token != null)
                 {
                     Status = "Loading Sportmarket Settled Bets...";
 
-                    string resultsCSV = await api365.GetAllSettledBets(userId);
+                    string resultsCSV = await api.GetAllSettledBets(token);
 
                     Status = "Syncing Sportmarket Settled Bets...";
                     // Uses the same per-day naming as the other bookmakers, so repeated syncs on

@@ -87,9 +87,9 @@ namespace Quavodor.Mobile.ViewModels
             IsBusy = true;
             try
             {
-                TimeSpan installTime = EndDateTime - StartDateTime;
+                TimeSpan range = EndDateTime - StartDateTime;
 
-                if (installTime.TotalDays > 730)
+                if (range.TotalDays > 730)
                 {
                     await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Sportsbet !", "Maximum Allowed Days: 730 Days", "Ok");
 
